@@ -1,0 +1,8 @@
+namespace SelfUI.Enums
+{
+    public enum POS_TYPES
+    {
+        HUGIN = 1,
+        PAVO
+    }
+}

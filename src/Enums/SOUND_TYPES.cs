@@ -1,0 +1,14 @@
+namespace SelfUI.Enums
+{
+    public enum SOUND_TYPES
+    {
+        CLICK,
+        CASH,
+        BARCODE,
+        CAMERA,
+        PRINT,
+        POS,
+        QR,
+        SHUTTER
+    }
+}

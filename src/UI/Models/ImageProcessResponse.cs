@@ -1,0 +1,12 @@
+using System.Drawing;
+
+namespace SelfUI.Models
+{
+    public class ImageProcessResponse
+    {
+        public bool Success { get; set; }
+        public Bitmap Image { get; set; }
+        public Bitmap QR { get; set; }
+        public string Message { get; set; }
+    }
+}
