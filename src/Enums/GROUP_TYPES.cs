@@ -14,6 +14,9 @@ namespace SelfUI.Enums
         GIV,
         CINESELFIE,
         STARBUCKS,
-        VIZE
+        VIZE,
+        PHOTOCENTER,
+        NORREVAN,
+        RALVEFEN
     }
 }

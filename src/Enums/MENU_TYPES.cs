@@ -20,7 +20,8 @@ namespace SelfUI.Enums
         SELFIDREAM = 58,
         SELFIBOX = 61,
         SELFIMAX = 62,
-        SELFIPOP = 63
+        SELFIPOP = 63,
+        SELFILAB = 64
 
     }
 }

@@ -56,6 +56,7 @@ namespace SelfUI.Enums
         VENUS_SINEMA,
         ARZU_SINEMA,
         ONAY_CINELUX,
-        AKASYA
+        AKASYA,
+        HASTANE
     }
 }

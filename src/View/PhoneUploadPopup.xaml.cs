@@ -40,7 +40,7 @@ namespace SelfUI.View
 
             await ApiHandler.CreatePhoneQrAsync(PhoneQRId, MainViewModel.Instance.Device.Id,(int)MainViewModel.Instance.RequiredPhotoCount);
 
-            var bitmap = ImageHandler.GeneratePhoneQRCode(PhoneQRId,(int)MainViewModel.Instance.RequiredPhotoCount);
+            var bitmap = ImageHandler.GeneratePhoneQRCode(PhoneQRId,(int)MainViewModel.Instance.RequiredPhotoCount, 130, 130);
             using (var ms = new MemoryStream())
             {
                 bitmap.Save(ms, ImageFormat.Png);

@@ -4,7 +4,6 @@ using SelfUI.ViewModel;
 using System;
 using System.Windows;
 using System.Windows.Threading;
-using LibreHardwareMonitor.Hardware;
 using SelfUI.Enums;
 using AutoUpdaterDotNET;
 

@@ -8,8 +8,6 @@ using Manager.PavoHandlers;
 using SelfUI.Enums;
 using SelfUI.Handlers;
 using SelfUI.ViewModel;
-using SelfUI.Model.BarcodeService;
-using SelfUI.Model.DbService;
 
 namespace SelfUI.View
 {

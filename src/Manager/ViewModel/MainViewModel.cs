@@ -1,9 +1,17 @@
+using Manager.HuginHandlers;
 using SelfUI.Base;
+using SelfUI.Enums;
+using SelfUI.Handlers;
 using SelfUI.Models;
+using SelfUI.View;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Drawing.Imaging;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 
@@ -510,6 +518,76 @@ namespace SelfUI.ViewModel
             }
         }
 
+        private Visibility _bioContinueVisiable = Visibility.Collapsed;
+        public Visibility BioContinueVisiable
+        {
+            get
+            {
+                return _bioContinueVisiable;
+            }
+            set
+            {
+                _bioContinueVisiable = value;
+                OnPropertyChanged("BioContinueVisiable");
+            }
+        }
+
+        private bool _isFlowCompleted;
+        public bool IsFlowCompleted
+        {
+            get
+            {
+                return _isFlowCompleted;
+            }
+            set
+            {
+                _isFlowCompleted = value;
+                OnPropertyChanged("IsFlowCompleted");
+            }
+        }
+
+        private int _remainTime;
+        public int RemainTime
+        {
+            get
+            {
+                return _remainTime;
+            }
+            set
+            {
+                _remainTime = value;
+                OnPropertyChanged("RemainTime");
+            }
+        }
+
+        private Visibility _isAiProcessingVisiable = Visibility.Collapsed;
+        public Visibility IsAiProcessingVisiable
+        {
+            get
+            {
+                return _isAiProcessingVisiable;
+            }
+            set
+            {
+                _isAiProcessingVisiable = value;
+                OnPropertyChanged("IsAiProcessingVisiable");
+            }
+        }
+
+        private string _aiProcessingText;
+        public string AiProcessingText
+        {
+            get
+            {
+                return _aiProcessingText;
+            }
+            set
+            {
+                _aiProcessingText = value;
+                OnPropertyChanged("AiProcessingText");
+            }
+        }
+
         public ObservableCollection<CapturedModel> SelfimixCaptureds { get; set; } = new ObservableCollection<CapturedModel>();
         public ObservableCollection<CapturedModel> Captureds { get; set; } = new ObservableCollection<CapturedModel>();
         public ObservableCollection<FilterModel> FilterCaptureds { get; set; } = new ObservableCollection<FilterModel>();
@@ -519,6 +597,134 @@ namespace SelfUI.ViewModel
         public MainViewModel()
         {
 
+        }
+        #endregion
+
+        #region Session
+        /// <summary>
+        /// Menünün baskısını (ve önizlemede kullanılan görüntüleri) CapturedPage'in üretim koduyla oluşturur.
+        /// </summary>
+        public ImageProcessResponse GeneratePrint(bool resize)
+        {
+            return CapturedPage.GeneratePrintAsync(resize).GetAwaiter().GetResult();
+        }
+
+        /// <summary>
+        /// Seçimlerle menünün önizlemesini CapturedPage'in üretim koduyla oluşturur.
+        /// </summary>
+        public void GeneratePreview(bool resize)
+        {
+            CapturedPage.GeneratePreview(resize);
+        }
+
+        /// <summary>
+        /// Oturumun baskısını kapatır: orijinal görüntüyü ve yazıcı kenar boşluklarıyla kaydırılmış baskı dosyasını yazar.
+        /// </summary>
+        public void CloseSession()
+        {
+            var vm = this;
+            // Baskı hazırlığı (Her zaman Senkron işlenmeli ki yüklenince path ve CameraLastImagePath hazır olsun)
+            if (vm.OrginalPrintImage != null)
+            {
+                var codecInfo = ImageCodecInfo.GetImageDecoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
+                var encoderParams = new EncoderParameters(1);
+                encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
+
+                if (!string.IsNullOrEmpty(vm.OrginalPrintImagePath))
+                    vm.OrginalPrintImage.Save(vm.OrginalPrintImagePath, codecInfo, encoderParams);
+
+                // Eğer menü PassPhoto ise ve geçici biyometrik QR kodu varsa onu da kaydet
+                if (vm.Menu.Type == MENU_TYPES.PASSPHOTO && vm.OrginalPrintBiometricQRImage != null && !string.IsNullOrEmpty(vm.OrginalPrintBiometricQRImagePath))
+                {
+                    vm.OrginalPrintBiometricQRImage.Save(vm.OrginalPrintBiometricQRImagePath, codecInfo, encoderParams);
+                }
+
+                int marginX = vm.Device.Printer.MarginX;
+                int marginY = vm.Device.Printer.MarginY;
+
+                using (var printBitmap = new System.Drawing.Bitmap(vm.OrginalPrintImage.Width + marginX, vm.OrginalPrintImage.Height + marginY))
+                {
+                    printBitmap.SetResolution(300, 300);
+
+                    using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(printBitmap))
+                    {
+                        g.Clear(System.Drawing.Color.White);
+
+                        switch (vm.Device.Printer.Type)
+                        {
+                            case PRINTER_TYPES.DNP:
+                                g.DrawImage(vm.OrginalPrintImage, new System.Drawing.Rectangle(marginX, marginY, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                break;
+                            case PRINTER_TYPES.KODAK:
+                                g.DrawImage(vm.OrginalPrintImage, new System.Drawing.Rectangle(marginX, 0, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                break;
+                        }
+                    }
+
+                    if (vm.Device.Printer.Type == PRINTER_TYPES.KODAK) printBitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
+                    if (!string.IsNullOrEmpty(vm.ShiftedPrintImagePath))
+                        printBitmap.Save(vm.ShiftedPrintImagePath, codecInfo, encoderParams);
+                }
+            }
+
+        }
+
+        /// <summary>
+        /// Basılan fotoğrafı dijital kopya, fişi ve kalan kağıdı sunucuya gönderir.
+        /// </summary>
+        public async Task UploadImageAsync()
+        {
+            var vm = this;
+            // Sunucuya yükleme
+            string uploadPath = vm.OrginalPrintImagePath;
+
+            if (vm.Menu.Type == MENU_TYPES.PASSPHOTO && !string.IsNullOrEmpty(vm.OrginalPrintBiometricQRImagePath) && File.Exists(vm.OrginalPrintBiometricQRImagePath))
+            {
+                uploadPath = vm.OrginalPrintBiometricQRImagePath; // Yüklenecek fotoğrafı geçici biyometrik QR ile değiştir
+            }
+
+            if (!string.IsNullOrEmpty(uploadPath) && File.Exists(uploadPath))
+            {
+                string base64 = Convert.ToBase64String(File.ReadAllBytes(uploadPath));
+                string camBase64 = (!string.IsNullOrEmpty(vm.CameraLastImagePath) && File.Exists(vm.CameraLastImagePath))
+                    ? Convert.ToBase64String(File.ReadAllBytes(vm.CameraLastImagePath))
+                    : "";
+
+                string coreFileName = System.IO.Path.GetFileNameWithoutExtension(uploadPath);
+
+                await ApiHandler.UploadDigitalPhotoAsync(base64, camBase64, coreFileName, vm.Device.DeviceName).ConfigureAwait(false);
+
+                if (!string.IsNullOrEmpty(vm.PosReceiptBase64))
+                {
+                    await ApiHandler.UploadReceiptAsync(vm.PosReceiptBase64, coreFileName, vm.Device.DeviceName).ConfigureAwait(false);
+                }
+
+                await ApiHandler.UpdateRemainPaperAsync(vm.Device.Id, vm.Device.RemainPaper).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// Oturum bittiğinde açılış sayfasına döner (yeni müşteri için önbellek orada temizlenir).
+        /// </summary>
+        public void NextCameraPage()
+        {
+            CurrentPage = new SliderPage();
+        }
+
+        /// <summary>
+        /// Ödeme ekranı dışındayken para okuyucudan gelen banknotu kayda geçirir.
+        /// </summary>
+        public void OnStacked(object sender, double value)
+        {
+            LogHandler.Log($"Ödeme ekranı dışında para okundu: {value}", true);
+        }
+
+        /// <summary>
+        /// Ödeme ekranı dışındayken POS'tan gelen sonucu kayda geçirir.
+        /// </summary>
+        public void PaymentHandler(object sender, HuginPaymentResult e)
+        {
+            LogHandler.Log($"Ödeme ekranı dışında POS sonucu alındı: {e?.IsSuccess}", true);
         }
         #endregion
 
@@ -532,6 +738,7 @@ namespace SelfUI.ViewModel
             Source = null;
             Destination = null;
             Document = null;
+            IsFlowCompleted = false;
             Paid = 0;
             Remain = 0;
             DiscountAmount = 0;

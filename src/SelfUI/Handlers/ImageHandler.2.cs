@@ -1,4 +1,3 @@
-using MethodDecorator.Fody.Interface;
 using SelfUI.Models;
 using SelfUI.ViewModel;
 using System;

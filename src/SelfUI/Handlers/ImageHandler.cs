@@ -6,10 +6,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using QRCoder;
-using SelfUI.Services;
 using SelfUI.Models;
-using SelfUI.Models.Db;
-using SelfUI.Utils;
 using SelfUI.ViewModel;
 
 namespace SelfUI.Handlers

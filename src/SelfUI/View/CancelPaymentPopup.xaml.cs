@@ -2,7 +2,6 @@ using MethodDecorator;
 using SelfUI.Base; 
 using SelfUI.Enums; 
 using SelfUI.Handlers; 
-using SelfUI.Managers; 
 using SelfUI.Utilities; 
 using SelfUI.ViewModel; 
 using System; 
@@ -18,11 +17,9 @@ using System.Windows.Input;
 using System.Windows.Media; 
 using System.Windows.Media.Animation; 
 using System.Linq.Expressions;
-using Manager.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Manager;
-using NLog;
 using System.Collections.Concurrent;
 using System.ComponentModel;
 using System.Net.NetworkInformation;
@@ -41,7 +38,6 @@ using Screen = System.Windows.Forms.Screen;
 using Size = System.Windows.Size;
 using Timer = System.Timers.Timer;
 using Window = System.Windows.Window;
-using Telegram.Bot.Types.Payments;
 
 namespace SelfUI.View
 {

@@ -783,7 +783,7 @@ namespace SelfUI.View
         /// Generates a preview of the selected menu and its associated captured pictures.
         /// </summary>
         /// <param name="resize">Specifies whether to resize the preview image. Default is false.</param>
-        private void GeneratePreview(bool resize = false)
+        internal static void GeneratePreview(bool resize = false)
         {
             var vm = MainViewModel.Instance;
             if (vm.Menu.Type == MENU_TYPES.PASSPHOTO)
@@ -828,7 +828,7 @@ namespace SelfUI.View
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BtnPrint.Visibility = Visibility.Collapsed;
+                    if (vm.CurrentPage is CapturedPage page) page.BtnPrint.Visibility = Visibility.Collapsed;
                 });
                 vm.Preview = null;
             }
@@ -838,7 +838,7 @@ namespace SelfUI.View
         /// Uses the selected captured pictures to print
         /// </summary>
         /// <param name="resize">Specifies whether to resize the preview image. Default is false.</param>
-        private async Task<ImageProcessResponse> GeneratePrintAsync(bool resize = false)
+        internal static async Task<ImageProcessResponse> GeneratePrintAsync(bool resize = false)
         {
             var vm = MainViewModel.Instance;
 
@@ -933,7 +933,7 @@ namespace SelfUI.View
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    BtnPrint.Visibility = Visibility.Collapsed;
+                    if (vm.CurrentPage is CapturedPage page) page.BtnPrint.Visibility = Visibility.Collapsed;
                 });
                 vm.Preview = null;
 
@@ -946,7 +946,7 @@ namespace SelfUI.View
         /// </summary>
         /// <param name="request"></param>
         /// <returns></returns>
-        private ImageProcessResponse ProcessImageRequest(ImageProcessRequest request)
+        private static ImageProcessResponse ProcessImageRequest(ImageProcessRequest request)
         {
             var menu = MainViewModel.Instance.Menu.Type;
 

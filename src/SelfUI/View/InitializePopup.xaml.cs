@@ -101,6 +101,7 @@ namespace SelfUI.View
                         LogHandler.Log($"DB Error: {dbEx.Message}", false);
                     }
                 });
+                if (dbSuccess) Utilities.Player.SetVolume(MainViewModel.Instance.Device.Volume);
                 if (dbSuccess) CompleteStep(_dbStep, "Veritabanı bağlantısı başarıyla sağlandı.", true);
                 else CompleteStep(_dbStep, "Sunucuya ulaşılamadı.", false);
 

@@ -18,6 +18,7 @@ namespace SelfUI.View
         {
             InitializeComponent();
             DataContext = MainViewModel.Instance;
+            MainViewModel.Instance.CurrentPage = new SliderPage();
         }
 
 

@@ -235,17 +235,17 @@ namespace SelfUI.View
 
                                 using (var ms = new MemoryStream(bytes))
                                 using (var bitmap = new System.Drawing.Bitmap(ms))
-                                using (var scaled = ImageHandler.ScaleToFill(bitmap, targetSize.Width, targetSize.Height))
+                                using (var scaled = ImageHandler.ScaleToFill(bitmap, targetSize.width, targetSize.height))
                                 {
                                     System.Drawing.Bitmap cropped;
 
                                     if (vm.Menu.Type == MENU_TYPES.SELFIBOOM || vm.Menu.Type == MENU_TYPES.SELFIPRIME || vm.Menu.Type == MENU_TYPES.SELFILOVE || vm.Menu.Type == MENU_TYPES.VINTAGE)
                                     {
-                                        cropped = ImageHandler.CropWithVerticalOffset(scaled, targetSize.Width, targetSize.Height, 0.35f);
+                                        cropped = ImageHandler.CropWithVerticalOffset(scaled, targetSize.width, targetSize.height, 0.35f);
                                     }
                                     else
                                     {
-                                        cropped = ImageHandler.CropCenter(scaled, targetSize.Width, targetSize.Height);
+                                        cropped = ImageHandler.CropCenter(scaled, targetSize.width, targetSize.height);
                                     }
 
                                     using (cropped)

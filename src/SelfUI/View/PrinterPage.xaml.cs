@@ -3,7 +3,6 @@ using Manager.HuginHandlers;
 using Manager.KodakHandlers;
 using Manager.PavoHandlers;
 using Manager.ValidatorHandlers;
-using PulseButton;
 using QRCoder;
 using SelfUI.Enums;
 using SelfUI.Handlers;
@@ -249,49 +248,8 @@ namespace SelfUI.View
             {
                 var vm = MainViewModel.Instance;
 
-                // 1. BASKI HAZIRLIĞI (Her zaman Senkron işlenmeli ki yüklenince path ve CameraLastImagePath hazır olsun)
-                if (vm.OrginalPrintImage != null)
-                {
-                    var codecInfo = ImageCodecInfo.GetImageDecoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-                    var encoderParams = new EncoderParameters(1);
-                    encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
-
-                    if (!string.IsNullOrEmpty(vm.OrginalPrintImagePath))
-                        vm.OrginalPrintImage.Save(vm.OrginalPrintImagePath, codecInfo, encoderParams);
-
-                    // Eğer menü PassPhoto ise ve geçici biyometrik QR kodu varsa onu da kaydet
-                    if (vm.Menu.Type == MENU_TYPES.PASSPHOTO && vm.OrginalPrintBiometricQRImage != null && !string.IsNullOrEmpty(vm.OrginalPrintBiometricQRImagePath))
-                    {
-                        vm.OrginalPrintBiometricQRImage.Save(vm.OrginalPrintBiometricQRImagePath, codecInfo, encoderParams);
-                    }
-
-                    int marginX = vm.Device.Printer.MarginX;
-                    int marginY = vm.Device.Printer.MarginY;
-
-                    using (var printBitmap = new System.Drawing.Bitmap(vm.OrginalPrintImage.Width + marginX, vm.OrginalPrintImage.Height + marginY))
-                    {
-                        printBitmap.SetResolution(300, 300);
-
-                        using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(printBitmap))
-                        {
-                            g.Clear(System.Drawing.Color.White);
-
-                            switch (vm.Device.Printer.Type)
-                            {
-                                case PRINTER_TYPES.DNP:
-                                    g.DrawImage(vm.OrginalPrintImage, new System.Drawing.Rectangle(marginX, marginY, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
-                                    break;
-                                case PRINTER_TYPES.KODAK:
-                                    g.DrawImage(vm.OrginalPrintImage, new System.Drawing.Rectangle(marginX, 0, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
-                                    break;
-                            }
-                        }
-
-                        if (vm.Device.Printer.Type == PRINTER_TYPES.KODAK) printBitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
-                        if (!string.IsNullOrEmpty(vm.ShiftedPrintImagePath))
-                            printBitmap.Save(vm.ShiftedPrintImagePath, codecInfo, encoderParams);
-                    }
-                }
+                // 1. BASKI HAZIRLIĞI
+                vm.CloseSession();
 
                 if (!string.IsNullOrEmpty(vm.ShiftedPrintImagePath) && File.Exists(vm.ShiftedPrintImagePath))
                 {
@@ -343,31 +301,7 @@ namespace SelfUI.View
                 }
 
                 // 2. SUNUCUYA YÜKLEME
-                string uploadPath = vm.OrginalPrintImagePath;
-
-                if (vm.Menu.Type == MENU_TYPES.PASSPHOTO && !string.IsNullOrEmpty(vm.OrginalPrintBiometricQRImagePath) && File.Exists(vm.OrginalPrintBiometricQRImagePath))
-                {
-                    uploadPath = vm.OrginalPrintBiometricQRImagePath; // Yüklenecek fotoğrafı geçici biyometrik QR ile değiştir
-                }
-
-                if (!string.IsNullOrEmpty(uploadPath) && File.Exists(uploadPath))
-                {
-                    string base64 = Convert.ToBase64String(File.ReadAllBytes(uploadPath));
-                    string camBase64 = (!string.IsNullOrEmpty(vm.CameraLastImagePath) && File.Exists(vm.CameraLastImagePath))
-                        ? Convert.ToBase64String(File.ReadAllBytes(vm.CameraLastImagePath))
-                        : "";
-
-                    string coreFileName = System.IO.Path.GetFileNameWithoutExtension(uploadPath);
-
-                    await ApiHandler.UploadDigitalPhotoAsync(base64, camBase64, coreFileName, vm.Device.DeviceName).ConfigureAwait(false);
-
-                    if (!string.IsNullOrEmpty(vm.PosReceiptBase64))
-                    {
-                        await ApiHandler.UploadReceiptAsync(vm.PosReceiptBase64, coreFileName, vm.Device.DeviceName).ConfigureAwait(false);
-                    }
-
-                    await ApiHandler.UpdateRemainPaperAsync(vm.Device.Id, vm.Device.RemainPaper).ConfigureAwait(false);
-                }
+                await vm.UploadImageAsync().ConfigureAwait(false);
             }
             catch (Exception ex) { LogHandler.Log("InitialPrintAndUpload Error: " + ex.Message); }
         }
@@ -783,7 +717,7 @@ namespace SelfUI.View
                 var result = value;
                 if (_paymentCts == null || _paymentCts.IsCancellationRequested) return;
 
-                _ = Task.Run(() => LocalDBHandler.AddCash(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu, Convert.ToInt32(result)));
+                _ = Task.Run(() => LocalDBHandler.AddCash(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu, Convert.ToInt32(result), true, false));
 
                 Application.Current.Dispatcher.Invoke(async () =>
                 {

@@ -7,6 +7,7 @@ namespace SelfUI.Models
         public bool Success { get; set; }
         public Bitmap Image { get; set; }
         public Bitmap QR { get; set; }
+        public Bitmap PrintableImage { get; set; }
         public string Message { get; set; }
     }
 }

@@ -1,7 +1,6 @@
 using AForge.Imaging.Filters;
 using Newtonsoft.Json;
 using QRCoder;
-using SelfUI.Configurations.Printers;
 using SelfUI.Models;
 using SelfUI.ViewModel;
 using System;

@@ -263,12 +263,22 @@ namespace SelfUI.View
 
         private void ProceedWithSelection()
         {
+            var viewModel = MainViewModel.Instance;
+            bool isSingleMenu = viewModel.Device != null && viewModel.Device.Menus != null && viewModel.Device.Menus.Count == 1;
+            SelectMenu(isSingleMenu ? viewModel.Device.Menus.First() : null);
+        }
+
+        /// <summary>
+        /// Seçilen menüyle akışı başlatır (MenuPage de kullanır); menü yoksa koleksiyon sayfasına gider.
+        /// </summary>
+        public static void SelectMenu(MenuModel menu)
+        {
             try
             {
                 var viewModel = MainViewModel.Instance;
-                if (viewModel.Device != null && viewModel.Device.Menus != null && viewModel.Device.Menus.Count == 1)
+                if (menu != null)
                 {
-                    viewModel.Menu = viewModel.Device.Menus.First();
+                    viewModel.Menu = menu;
 
                     var thresholds = GetThreasHolds();
                     viewModel.RequiredPhotoCount = thresholds.TryGetValue(viewModel.Menu.Type, out var required) ? required : 9;
@@ -428,7 +438,7 @@ namespace SelfUI.View
             }
         }
 
-        private Dictionary<MENU_TYPES, int> GetThreasHolds() => new Dictionary<MENU_TYPES, int>
+        private static Dictionary<MENU_TYPES, int> GetThreasHolds() => new Dictionary<MENU_TYPES, int>
         {
             { MENU_TYPES.SELFIBOOM, 4 },
             { MENU_TYPES.SELFILOOP, 6 },

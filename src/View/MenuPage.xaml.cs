@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using SelfUI.Enums;
+using SelfUI.Handlers;
+using SelfUI.Models;
+using SelfUI.Utilities;
+using SelfUI.ViewModel;
+
+namespace SelfUI.View
+{
+    /// <summary>
+    /// Bir koleksiyonun menüleri: her menü için bir kart, seçilen menü SliderPage.SelectMenu ile akışa girer.
+    /// </summary>
+    public partial class MenuPage : Page
+    {
+        private DispatcherTimer Timer { get; set; }
+        private int _remainingSeconds = 60;
+        private bool _isTimeoutPromptActive = false;
+        private int _finalSeconds = 10;
+
+        public MenuPage(List<MenuModel> menus)
+        {
+            InitializeComponent();
+
+            var vm = MainViewModel.Instance;
+            vm.CurrentMenuList = menus ?? vm.Device.Menus;
+            DataContext = vm;
+        }
+
+        protected override void OnManipulationBoundaryFeedback(ManipulationBoundaryFeedbackEventArgs e)
+        {
+            e.Handled = true;
+        }
+
+        protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
+        {
+            base.OnPreviewMouseDown(e);
+            ResetTimer();
+        }
+
+        [LogAspect]
+        private void Page_Loaded(object sender, RoutedEventArgs e)
+        {
+            StartTimer();
+        }
+
+        [LogAspect]
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            StopTimer();
+        }
+
+        #region Timer Logic
+
+        private void StartTimer()
+        {
+            if (Timer == null)
+            {
+                Timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+                Timer.Tick += Timer_Tick;
+            }
+            _remainingSeconds = 60;
+            _isTimeoutPromptActive = false;
+            if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
+            if (TimeoutOverlay != null) TimeoutOverlay.Visibility = Visibility.Collapsed;
+            Timer.Start();
+        }
+
+        private void StopTimer()
+        {
+            if (Timer != null)
+            {
+                Timer.Stop();
+                Timer.Tick -= Timer_Tick;
+                Timer = null;
+            }
+        }
+
+        private void ResetTimer()
+        {
+            if (Timer != null)
+            {
+                Timer.Stop();
+                _remainingSeconds = 60;
+                if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
+                _isTimeoutPromptActive = false;
+                if (TimeoutOverlay != null) TimeoutOverlay.Visibility = Visibility.Collapsed;
+                Timer.Start();
+            }
+        }
+
+        private void Timer_Tick(object sender, EventArgs e)
+        {
+            if (!_isTimeoutPromptActive)
+            {
+                _remainingSeconds--;
+                if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
+                if (_remainingSeconds <= 0)
+                {
+                    _isTimeoutPromptActive = true;
+                    _finalSeconds = 10;
+                    if (FinalCountdownText != null) FinalCountdownText.Text = _finalSeconds.ToString();
+                    if (TimeoutOverlay != null) TimeoutOverlay.Visibility = Visibility.Visible;
+                }
+            }
+            else
+            {
+                _finalSeconds--;
+                if (FinalCountdownText != null) FinalCountdownText.Text = _finalSeconds.ToString();
+                if (_finalSeconds <= 0)
+                {
+                    StopTimer();
+                    MainViewModel.Instance.CurrentPage = new SliderPage();
+                }
+            }
+        }
+
+        [LogAspect]
+        private void BtnContinue_Click(object sender, RoutedEventArgs e)
+        {
+            Player.Play(SOUND_TYPES.CLICK);
+            ResetTimer();
+        }
+
+        #endregion
+
+        [LogAspect]
+        private void BtnBack_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                Player.Play(SOUND_TYPES.CLICK);
+                StopTimer();
+                MainViewModel.Instance.CurrentPage = new CollectionPage();
+            }
+            catch (Exception ex)
+            {
+                LogHandler.Log($"MenuPage Back Error: {ex.Message}");
+            }
+        }
+
+        [LogAspect]
+        private void MenuCard_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                if (sender is Button btn && btn.DataContext is MenuModel menu)
+                {
+                    Player.Play(SOUND_TYPES.CLICK);
+                    StopTimer();
+                    SliderPage.SelectMenu(menu);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogHandler.Log($"MenuCard_Click Error: {ex.Message}");
+            }
+        }
+    }
+}
