@@ -52,7 +52,7 @@ namespace SelfUI.Tests
 
                 var fadeDark = Pixel(FILTER_TYPES.FADE, path, 10);
                 var fadeLight = Pixel(FILTER_TYPES.FADE, path, 50);
-                Assert.True(fadeLight.G - fadeDark.G < light.G - dark.G, "FADE lowers contrast");
+                Assert.True(fadeLight.GetBrightness() - fadeDark.GetBrightness() < light.GetBrightness() - dark.GetBrightness(), "FADE lowers contrast");
 
                 foreach (var type in new[] { FILTER_TYPES.FILM, FILTER_TYPES.VINTAGE, FILTER_TYPES.TEAL })
                     Assert.NotEqual(dark.ToArgb(), Pixel(type, path, 10).ToArgb());
@@ -80,7 +80,7 @@ namespace SelfUI.Tests
         }
 
         /// <summary>
-        /// Dark/light run lengths along a diagonal from a corner, after the light quiet zone.
+        /// Dark/light run lengths along a diagonal from a corner, after the light (or transparent) margin.
         /// </summary>
         private static List<int> DiagonalRuns(Bitmap image, int x0, int y0, int dx, int dy)
         {
@@ -88,7 +88,8 @@ namespace SelfUI.Tests
             bool? dark = null;
             for (int i = 0; i < image.Width / 2; i++)
             {
-                bool isDark = image.GetPixel(x0 + dx * i, y0 + dy * i).GetBrightness() < 0.5f;
+                var pixel = image.GetPixel(x0 + dx * i, y0 + dy * i);
+                bool isDark = pixel.A > 128 && pixel.GetBrightness() < 0.5f;
                 if (dark == null && !isDark)
                     continue;
                 if (dark == isDark)
