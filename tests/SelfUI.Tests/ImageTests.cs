@@ -129,6 +129,21 @@ namespace SelfUI.Tests
         }
 
         [Fact]
+        public void PrintSlotsFollowSlotIndexAndAreAlwaysFilled()
+        {
+            var first = new SelfUI.Models.CapturedModel { Path = "a.jpg", IsSelected = true, SlotIndex = 2 };
+            var second = new SelfUI.Models.CapturedModel { Path = "b.jpg", IsSelected = true, SlotIndex = 0 };
+            var unselected = new SelfUI.Models.CapturedModel { Path = "c.jpg", IsSelected = false };
+
+            var slots = ImageHandler.BuildCapturedSlots(new List<SelfUI.Models.CapturedModel> { first, unselected, second }, 4);
+
+            Assert.Equal(4, slots.Count);
+            Assert.Same(second, slots[0]);
+            Assert.Same(first, slots[2]);
+            Assert.All(slots, slot => Assert.Contains(slot.Path, new[] { "a.jpg", "b.jpg" }));
+        }
+
+        [Fact]
         public void CaptureScaleAndCropsGiveTheLayoutSize()
         {
             using (var frame = new Bitmap(1920, 1080))
