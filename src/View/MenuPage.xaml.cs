@@ -17,14 +17,12 @@ namespace SelfUI.View
     /// </summary>
     public partial class MenuPage : Page
     {
-        private DispatcherTimer Timer { get; set; }
-        private int _remainingSeconds = 60;
-        private bool _isTimeoutPromptActive = false;
-        private int _finalSeconds = 10;
+        private readonly DispatcherTimer _idleTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
 
         public MenuPage(List<MenuModel> menus)
         {
             InitializeComponent();
+            _idleTimer.Tick += IdleTimer_Tick;
 
             var vm = MainViewModel.Instance;
             vm.CurrentMenuList = menus ?? vm.Device.Menus;
@@ -39,94 +37,27 @@ namespace SelfUI.View
         protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
         {
             base.OnPreviewMouseDown(e);
-            ResetTimer();
+            _idleTimer.Stop();
+            _idleTimer.Start();
         }
 
         [LogAspect]
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            StartTimer();
+            _idleTimer.Start();
         }
 
         [LogAspect]
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            StopTimer();
+            _idleTimer.Stop();
         }
 
-        #region Timer Logic
-
-        private void StartTimer()
+        private void IdleTimer_Tick(object sender, EventArgs e)
         {
-            if (Timer == null)
-            {
-                Timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-                Timer.Tick += Timer_Tick;
-            }
-            _remainingSeconds = 60;
-            _isTimeoutPromptActive = false;
-            if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
-            if (TimeoutOverlay != null) TimeoutOverlay.Visibility = Visibility.Collapsed;
-            Timer.Start();
+            _idleTimer.Stop();
+            MainViewModel.Instance.CurrentPage = new SliderPage();
         }
-
-        private void StopTimer()
-        {
-            if (Timer != null)
-            {
-                Timer.Stop();
-                Timer.Tick -= Timer_Tick;
-                Timer = null;
-            }
-        }
-
-        private void ResetTimer()
-        {
-            if (Timer != null)
-            {
-                Timer.Stop();
-                _remainingSeconds = 60;
-                if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
-                _isTimeoutPromptActive = false;
-                if (TimeoutOverlay != null) TimeoutOverlay.Visibility = Visibility.Collapsed;
-                Timer.Start();
-            }
-        }
-
-        private void Timer_Tick(object sender, EventArgs e)
-        {
-            if (!_isTimeoutPromptActive)
-            {
-                _remainingSeconds--;
-                if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
-                if (_remainingSeconds <= 0)
-                {
-                    _isTimeoutPromptActive = true;
-                    _finalSeconds = 10;
-                    if (FinalCountdownText != null) FinalCountdownText.Text = _finalSeconds.ToString();
-                    if (TimeoutOverlay != null) TimeoutOverlay.Visibility = Visibility.Visible;
-                }
-            }
-            else
-            {
-                _finalSeconds--;
-                if (FinalCountdownText != null) FinalCountdownText.Text = _finalSeconds.ToString();
-                if (_finalSeconds <= 0)
-                {
-                    StopTimer();
-                    MainViewModel.Instance.CurrentPage = new SliderPage();
-                }
-            }
-        }
-
-        [LogAspect]
-        private void BtnContinue_Click(object sender, RoutedEventArgs e)
-        {
-            Player.Play(SOUND_TYPES.CLICK);
-            ResetTimer();
-        }
-
-        #endregion
 
         [LogAspect]
         private void BtnBack_Click(object sender, RoutedEventArgs e)
@@ -134,7 +65,7 @@ namespace SelfUI.View
             try
             {
                 Player.Play(SOUND_TYPES.CLICK);
-                StopTimer();
+                _idleTimer.Stop();
                 MainViewModel.Instance.CurrentPage = new CollectionPage();
             }
             catch (Exception ex)
@@ -151,7 +82,7 @@ namespace SelfUI.View
                 if (sender is Button btn && btn.DataContext is MenuModel menu)
                 {
                     Player.Play(SOUND_TYPES.CLICK);
-                    StopTimer();
+                    _idleTimer.Stop();
                     SliderPage.SelectMenu(menu);
                 }
             }
