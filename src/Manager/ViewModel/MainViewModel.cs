@@ -666,7 +666,6 @@ namespace SelfUI.ViewModel
                         printBitmap.Save(vm.ShiftedPrintImagePath, codecInfo, encoderParams);
                 }
             }
-
         }
 
         /// <summary>
