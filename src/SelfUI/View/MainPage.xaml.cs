@@ -1,6 +1,8 @@
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Navigation;
 using SelfUI.Handlers;
 using SelfUI.View;
 using SelfUI.ViewModel;
@@ -19,6 +21,17 @@ namespace SelfUI.View
             InitializeComponent();
             DataContext = MainViewModel.Instance;
             MainViewModel.Instance.CurrentPage = new SliderPage();
+        }
+
+        /// <summary>
+        /// Frame hiç geri gitmez: gösterilen sayfalar geri geçmişinde tutulmaz.
+        /// </summary>
+        private void Frame_Navigated(object sender, NavigationEventArgs e)
+        {
+            var frame = (Frame)sender;
+            while (frame.RemoveBackEntry() != null)
+            {
+            }
         }
 
 
