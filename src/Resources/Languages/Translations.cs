@@ -33,6 +33,7 @@ namespace SelfUI.Resources.Languages
                 ["SELFIBOX_Desc"] = "Kutu çerçeveli fotoğraf baskısı",
                 ["SELFIMAX_Desc"] = "Büyük boy tek kare fotoğraf baskısı",
                 ["SELFIPOP_Desc"] = "Pop art tarzında fotoğraf baskısı",
+                ["SELFILAB_Desc"] = "Fotoğraf laboratuvarı kalitesinde baskı",
             },
             ["en"] = new Dictionary<string, string>
             {
@@ -58,6 +59,7 @@ namespace SelfUI.Resources.Languages
                 ["SELFIBOX_Desc"] = "Photo print with a box frame",
                 ["SELFIMAX_Desc"] = "Large single-shot photo print",
                 ["SELFIPOP_Desc"] = "Pop art style photo print",
+                ["SELFILAB_Desc"] = "Photo lab quality print",
             },
         };
     }
