@@ -77,6 +77,40 @@ namespace SelfUI.Tests
         }
 
         [Fact]
+        public async Task SyncKeepsSalesLoggedWhileItRunsAndSkipsBrokenLines()
+        {
+            await LocalDBHandler.SaveTablesDataAsJsonAsync(1);
+            string bootPath = Path.Combine(LocalDBHandler.dataPath, "TB_LOG_BOOT.jsonl");
+            string countryPath = Path.Combine(LocalDBHandler.dataPath, "TB_LOG_COUNTRY_USAGE.jsonl");
+            File.AppendAllText(bootPath, "{\"Guid\":\"12" + Environment.NewLine);
+            LocalDBHandler.AddBoot(1, "TEST");
+            int added = 0;
+            for (; added < 30; added++)
+                LocalDBHandler.AddCountryUsage(1, "TR");
+
+            var sync = Task.Run(() => LocalDBHandler.SyncDatabaseAsync());
+            while (!sync.IsCompleted)
+            {
+                LocalDBHandler.AddCountryUsage(1, "DE");
+                added++;
+                await Task.Delay(2);
+            }
+            await sync;
+
+            try
+            {
+                Assert.Equal(new[] { "{\"Guid\":\"12" }, File.ReadAllLines(bootPath));
+            }
+            finally
+            {
+                File.Delete(bootPath);
+            }
+            await LocalDBHandler.SyncDatabaseAsync();
+            Assert.False(File.Exists(countryPath));
+            Assert.Equal(added, _api.Server.Data["Logs"]["TB_LOG_COUNTRY_USAGE"].Count());
+        }
+
+        [Fact]
         public async Task CouponIsCheckedUsedOnceAndUnknownIsNull()
         {
             var coupon = await ApiHandler.CheckBarcodeAsync((int)MENU_TYPES.SELFIBOOM, "HEDIYE100", 1);

@@ -32,6 +32,8 @@ namespace SelfUI.Handlers
         private static int? _cachedDeviceId = null;
         private static DeviceModel _cachedDevice = null;
         private static readonly object _cacheLock = new object();
+        // Her temizlemede artar: temizlemeden önce başlamış bir okuma, eski veriyi cache'e yazmaz.
+        private static int _cacheVersion = 0;
 
         /// <summary>
         /// Saves tables data as JSON.
@@ -82,6 +84,7 @@ namespace SelfUI.Handlers
                 {
                     _cachedDevice = null;
                     _cachedDeviceId = null;
+                    _cacheVersion++;
                 }
             }
             catch (Exception ex)
@@ -283,10 +286,12 @@ namespace SelfUI.Handlers
         {
             // Cache: ilk başarılı okumada dolar.
             // SYNC, TB_DEVICE.json'ı yeniden yazınca bu cache otomatik temizlenir.
+            int version;
             lock (_cacheLock)
             {
                 if (_cachedDevice != null)
                     return _cachedDevice;
+                version = _cacheVersion;
             }
 
             try
@@ -528,7 +533,7 @@ namespace SelfUI.Handlers
                     HwId = deviceRow.Table.Columns.Contains("HwId") ? deviceRow["HwId"]?.ToString() : "",
                     HwIdFlag = Convert.ToBoolean(deviceRow["HwIdFlag"]),
                 };
-                lock (_cacheLock) { _cachedDevice = device; }
+                lock (_cacheLock) { if (version == _cacheVersion) _cachedDevice = device; }
                 return device;
             }
             catch (Exception ex)
@@ -542,10 +547,12 @@ namespace SelfUI.Handlers
         public static int GetDeviceId()
         {
             // Hot path: ilk başarılı okumadan sonra cache'ten döner; SYNC sonrası temizlenir.
+            int version;
             lock (_cacheLock)
             {
                 if (_cachedDeviceId.HasValue)
                     return _cachedDeviceId.Value;
+                version = _cacheVersion;
             }
 
             try
@@ -556,7 +563,7 @@ namespace SelfUI.Handlers
                     return 0;
 
                 int id = Convert.ToInt32(deviceTable.Rows[0]["Id"]);
-                lock (_cacheLock) { _cachedDeviceId = id; }
+                lock (_cacheLock) { if (version == _cacheVersion) _cachedDeviceId = id; }
                 return id;
             }
             catch (Exception ex)
@@ -609,11 +616,15 @@ namespace SelfUI.Handlers
                         continue;
 
                     var allLines = new List<string>();
-                    using (var reader = new StreamReader(filePath, Encoding.UTF8))
+                    // Kayıt ekleme ile aynı kilit: okuma sırasında yapılan ekleme paylaşım hatasıyla düşmesin.
+                    lock (_lockObject)
                     {
-                        string line;
-                        while ((line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
-                            allLines.Add(line);
+                        using (var reader = new StreamReader(filePath, Encoding.UTF8))
+                        {
+                            string line;
+                            while ((line = reader.ReadLine()) != null)
+                                allLines.Add(line);
+                        }
                     }
 
                     var nonEmptyLines = allLines.Where(l => !string.IsNullOrWhiteSpace(l)).ToList();
@@ -625,7 +636,15 @@ namespace SelfUI.Handlers
 
                     foreach (var line in nonEmptyLines)
                     {
-                        var row = JsonConvert.DeserializeObject<Dictionary<string, object>>(line);
+                        Dictionary<string, object> row = null;
+                        try
+                        {
+                            row = JsonConvert.DeserializeObject<Dictionary<string, object>>(line);
+                        }
+                        catch (JsonException)
+                        {
+                            // Bozuk satır aşağıda GUID'siz kayıt gibi dosyada bırakılır; tablo ve sonrakiler senkronize olmaya devam eder.
+                        }
 
                         if (row == null || !row.ContainsKey("Guid"))
                         {
@@ -655,16 +674,22 @@ namespace SelfUI.Handlers
                     if (!anyPushed)
                         continue;
 
-                    if (remainingLines.Count == 0)
+                    lock (_lockObject)
                     {
-                        File.Delete(filePath);
-                    }
-                    else
-                    {
-                        using (var writer = new StreamWriter(filePath, false, Encoding.UTF8))
+                        // Ağ çağrıları sürerken eklenen kayıtlar da dosyada kalır.
+                        remainingLines.AddRange(File.ReadAllLines(filePath, Encoding.UTF8).Skip(allLines.Count));
+
+                        if (remainingLines.Count == 0)
                         {
-                            foreach (var remaining in remainingLines)
-                                await writer.WriteLineAsync(remaining).ConfigureAwait(false);
+                            File.Delete(filePath);
+                        }
+                        else
+                        {
+                            using (var writer = new StreamWriter(filePath, false, Encoding.UTF8))
+                            {
+                                foreach (var remaining in remainingLines)
+                                    writer.WriteLine(remaining);
+                            }
                         }
                     }
                 }
