@@ -260,6 +260,8 @@ namespace SelfUI.View
 
                     Application.Current.Dispatcher.Invoke(() =>
                     {
+                        StopTimer();
+                        StopCancelTimer();
                         NotificationPopup successPopup = new NotificationPopup(NOTIFICATION_TYPES.PaymentSuccess);
                         successPopup.ShowDialog();
 

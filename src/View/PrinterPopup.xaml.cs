@@ -79,7 +79,7 @@ namespace SelfUI.View
                 ValidatorHandler.Validator.Stacked -= PrinterOnStacked;
                 ValidatorHandler.Validator.Stacked += MainViewModel.Instance.OnStacked;
             }
-            if (device.PosType == POS_TYPES.HUGIN)
+            if (device.Menus.Any(m => m.Payments.Any(p => p.Type == PAYMENT_TYPES.POS)) && device.PosType == POS_TYPES.HUGIN)
             {
                 HuginHandler.PaymentHandler -= PrinterPaymentHandler;
                 HuginHandler.PaymentHandler += MainViewModel.Instance.PaymentHandler;
@@ -263,7 +263,7 @@ namespace SelfUI.View
 
                     var payment = await PavoHandlers.StartPaymentAsync(amountToPay, MainViewModel.Instance.Menu.Name, false);
 
-                    if (token.IsCancellationRequested) return;
+                    if (token.IsCancellationRequested && payment?.Data?.isSuccessful != true) return;
 
                     if (payment != null && payment.Data != null && payment.Data.isSuccessful)
                     {
@@ -286,12 +286,13 @@ namespace SelfUI.View
                 }
                 else if (posType == POS_TYPES.HUGIN)
                 {
-                    _ = HuginHandler.ConnectAsync(token).ContinueWith(t => { });
+                    var connectTask = HuginHandler.ConnectAsync(token);
 
                     bool paymentTriggered = false;
                     for (int i = 0; i <= 120; i++)
                     {
                         if (token.IsCancellationRequested) return;
+                        if (connectTask.IsFaulted) throw connectTask.Exception.GetBaseException();
 
                         if (HuginHandler.IsConnected && !paymentTriggered)
                         {
@@ -401,6 +402,7 @@ namespace SelfUI.View
 
                         if (_remainAmount <= 0)
                         {
+                            _paymentCts.Cancel();
                             _ = Task.Run(() => ValidatorHandler.Disconnect());
                             _ = Task.Run(() => LocalDBHandler.AddMenuUsage(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu.Name));
                             await ExecuteSuccessFlowAsync();

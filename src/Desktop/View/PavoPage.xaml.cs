@@ -229,7 +229,8 @@ namespace SelfUI.View
                 var payment = await PavoHandlers.StartPaymentAsync(amount, vm.Menu.Name, false);
                 IsPaymentProcessCompleted = true; // İşlem veya Timeout tamamlandı sayılır.
 
-                if (_isCancelling) return;
+                // İptal sırasında da tamamlanan başarılı ödeme işlenir: müşteriden çekilen tutar kaydedilir ve hizmet verilir.
+                if (_isCancelling && payment?.Data?.isSuccessful != true) return;
 
                 if (payment != null && payment.IsTimeout)
                 {

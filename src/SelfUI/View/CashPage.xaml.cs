@@ -291,7 +291,7 @@ namespace SelfUI.View
 
                     ResetTimer();
 
-                    if (vm.Remain <= 0)
+                    if (vm.Remain <= 0 && !_isPaymentProcessCompleted)
                     {
                         _isPaymentProcessCompleted = true;
                         Task.Run(() => Manager.ValidatorHandlers.ValidatorHandler.Disconnect());

@@ -390,6 +390,7 @@ namespace SelfUI.View
                 }
             }
             catch (Exception ex) { LogHandler.Log("SelfiMix Campaign Error: " + ex.Message); }
+            _mixPrintRequest = null;
             return false;
         }
         #endregion
@@ -595,7 +596,7 @@ namespace SelfUI.View
 
                     var payment = await PavoHandlers.StartPaymentAsync(amountToPay, MainViewModel.Instance.Menu.Name, false);
 
-                    if (token.IsCancellationRequested) return;
+                    if (token.IsCancellationRequested && payment?.Data?.isSuccessful != true) return;
 
                     if (payment != null && payment.Data != null && payment.Data.isSuccessful)
                     {
@@ -622,12 +623,13 @@ namespace SelfUI.View
                 }
                 else if (posType == POS_TYPES.HUGIN)
                 {
-                    _ = HuginHandler.ConnectAsync(token).ContinueWith(t => { });
+                    var connectTask = HuginHandler.ConnectAsync(token);
 
                     bool paymentTriggered = false;
                     for (int i = 0; i <= 60; i++)
                     {
                         if (token.IsCancellationRequested) return;
+                        if (connectTask.IsFaulted) throw connectTask.Exception.GetBaseException();
                         if (HuginHandler.IsConnected && !paymentTriggered)
                         {
                             HuginHandler.Payment(amountToPay);
@@ -731,6 +733,7 @@ namespace SelfUI.View
 
                     if (_remainAmount <= 0)
                     {
+                        _paymentCts.Cancel();
                         _ = Task.Run(() => ValidatorHandler.Disconnect());
                         _ = Task.Run(() => LocalDBHandler.AddMenuUsage(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu.Name));
                         await ExecuteSuccessFlowAsync();
