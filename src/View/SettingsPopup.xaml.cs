@@ -2,6 +2,7 @@ using SelfUI.Handlers;
 using SelfUI.Utilities;
 using SelfUI.ViewModel;
 using System;
+using System.Configuration;
 using System.Windows;
 using System.Windows.Threading;
 using SelfUI.Enums;
@@ -12,6 +13,9 @@ namespace SelfUI.View
     public partial class SettingsPopup : Base.BasePopup
     {
         private DispatcherTimer Timer { get; set; }
+
+        // Bakım şifresi, App.config "MaintenancePassword" ayarından okunur
+        private static readonly string MaintenancePassword = ConfigurationManager.AppSettings["MaintenancePassword"];
 
         public SettingsPopup()
         {
@@ -97,7 +101,7 @@ namespace SelfUI.View
         private void Button_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
-            if (password.Password != "3686")
+            if (password.Password != MaintenancePassword)
             {
                 Close();
             }
@@ -134,7 +138,7 @@ namespace SelfUI.View
         private void Button_Click_3(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
-            if (password.Password != "3686")
+            if (password.Password != MaintenancePassword)
             {
                 Close();
             }
@@ -149,7 +153,7 @@ namespace SelfUI.View
             ResetTimer(); // Pop-up açık kalsın, otomatik kapanmasın
             try
             { 
-                if (password.Password != "3686")
+                if (password.Password != MaintenancePassword)
                 {
                     Close();
                     return;

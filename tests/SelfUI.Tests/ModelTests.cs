@@ -43,8 +43,10 @@ namespace SelfUI.Tests
             string cipher = EncryptionHelper.Encrypt(json);
 
             Assert.DoesNotContain("Kiosk", cipher);
+            Assert.NotEqual(cipher, EncryptionHelper.Encrypt(json));
             Assert.Equal(json, EncryptionHelper.Decrypt(cipher));
             Assert.Equal(json, EncryptionHelper.Decrypt(json));
+            Assert.Equal(json, EncryptionHelper.Decrypt("fL+MaITpnojA2MYik4lzZSPGZMKdpUGf5w+LTRribls="));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
@@ -7,11 +8,14 @@ namespace SelfUI.Utilities
 {
     public static class EncryptionHelper
     {
-        // 256-bit (32 bytes) static key
-        private static readonly byte[] Key = Encoding.UTF8.GetBytes("REPLACE_WITH_32_BYTE_SECRET_KEY!");
+        // 256-bit (32 bytes) key, App.config "EncryptionKey" ayarından okunur
+        private static readonly byte[] Key = Encoding.UTF8.GetBytes(ConfigurationManager.AppSettings["EncryptionKey"]);
 
-        // 128-bit (16 bytes) static IV
+        // 128-bit (16 bytes) static IV: yalnızca eski biçimde (IV'siz) yazılmış verileri okumak için
         private static readonly byte[] IV = Encoding.UTF8.GetBytes("REPLACE_16B_IV!!");
+
+        // Yeni biçim: "v2:" + Base64(her şifrelemede rastgele üretilen IV + şifreli metin)
+        private const string IVPrefix = "v2:";
 
         public static string Encrypt(string plainText)
         {
@@ -20,10 +24,11 @@ namespace SelfUI.Utilities
             using (Aes aesAlg = Aes.Create())
             {
                 aesAlg.Key = Key;
-                aesAlg.IV = IV;
+                aesAlg.GenerateIV();
 
                 using (MemoryStream msEncrypt = new MemoryStream())
                 {
+                    msEncrypt.Write(aesAlg.IV, 0, aesAlg.IV.Length);
                     using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, aesAlg.CreateEncryptor(), CryptoStreamMode.Write))
                     {
                         using (StreamWriter swEncrypt = new StreamWriter(csEncrypt))
@@ -31,7 +36,7 @@ namespace SelfUI.Utilities
                             swEncrypt.Write(plainText);
                         }
                     }
-                    return Convert.ToBase64String(msEncrypt.ToArray());
+                    return IVPrefix + Convert.ToBase64String(msEncrypt.ToArray());
                 }
             }
         }
@@ -49,7 +54,8 @@ namespace SelfUI.Utilities
                     return cipherText; // Already plain, return as is
                 }
 
-                byte[] buffer = Convert.FromBase64String(cipherText);
+                bool hasIV = cipherText.StartsWith(IVPrefix);
+                byte[] buffer = Convert.FromBase64String(hasIV ? cipherText.Substring(IVPrefix.Length) : cipherText);
 
                 using (Aes aesAlg = Aes.Create())
                 {
@@ -58,6 +64,13 @@ namespace SelfUI.Utilities
 
                     using (MemoryStream msDecrypt = new MemoryStream(buffer))
                     {
+                        if (hasIV)
+                        {
+                            byte[] iv = new byte[aesAlg.IV.Length];
+                            msDecrypt.Read(iv, 0, iv.Length);
+                            aesAlg.IV = iv;
+                        }
+
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, aesAlg.CreateDecryptor(), CryptoStreamMode.Read))
                         {
                             using (StreamReader srDecrypt = new StreamReader(csDecrypt))
