@@ -238,6 +238,13 @@ namespace SelfUI.View
                                 MainViewModel.Instance.NextCameraPage();
                                 this.DialogResult = true;
                             }
+                            else
+                            {
+                                LogHandler.Log($"Dnp Printer Hata: {printResultx.Message}", true);
+                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printResultx.Message, 5);
+                                popup.ShowDialog();
+                                if (this.Timer != null) this.Timer.Start();
+                            }
                         }
                         else
                         {
@@ -281,6 +288,13 @@ namespace SelfUI.View
                                 MainViewModel.Instance.NextCameraPage();
                                 this.DialogResult = true;
                             }
+                            else
+                            {
+                                LogHandler.Log($"Kodak Printer Hata: {printResultx.Message}", true);
+                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printResultx.Message, 5);
+                                popup.ShowDialog();
+                                if (this.Timer != null) this.Timer.Start();
+                            }
                         }
                         else
                         {
@@ -295,7 +309,10 @@ namespace SelfUI.View
             catch (Exception ex)
             {
                 LogHandler.Log($"An error occurred during the print process: {ex.Message}", false);
+                MainViewModel.Instance.IsAiProcessingVisiable = Visibility.Collapsed;
                 if (this.Timer != null) this.Timer.Start();
+                var notifyPopup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, string.Empty, 4);
+                notifyPopup.ShowDialog();
             }
             finally
             {
