@@ -749,8 +749,12 @@ namespace SelfUI.View
             catch (Exception ex)
             {
                 LogHandler.Log($"An error occurred during the prepare print process: {ex.Message}", false);
+                GridAiProcessing.Visibility = Visibility.Collapsed;
                 _isPrinting = false;
                 StartTimer();
+
+                var errorPopup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, string.Empty, 4);
+                errorPopup.ShowDialog();
             }
         }
 
