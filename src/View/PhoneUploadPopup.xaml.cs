@@ -40,7 +40,7 @@ namespace SelfUI.View
 
             await ApiHandler.CreatePhoneQrAsync(PhoneQRId, MainViewModel.Instance.Device.Id,(int)MainViewModel.Instance.RequiredPhotoCount);
 
-            var bitmap = ImageHandler.GeneratePhoneQRCode(PhoneQRId,(int)MainViewModel.Instance.RequiredPhotoCount, 130, 130);
+            using (var bitmap = ImageHandler.GeneratePhoneQRCode(PhoneQRId,(int)MainViewModel.Instance.RequiredPhotoCount, 130, 130))
             using (var ms = new MemoryStream())
             {
                 bitmap.Save(ms, ImageFormat.Png);
@@ -54,7 +54,7 @@ namespace SelfUI.View
                 ImgPhoneQR.Source = image;
             }
 
-            StartTimer();
+            if (IsLoaded) StartTimer();
         }
 
         [LogAspect]
@@ -154,6 +154,9 @@ namespace SelfUI.View
                         }
                     });
 
+                    if (MainViewModel.Instance.Captureds.Count < MainViewModel.Instance.RequiredPhotoCount)
+                        throw new Exception("Telefon fotoğraflarının hepsi alınamadı.");
+
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         MainViewModel.Instance.FilterCaptureds.Clear();
@@ -216,6 +219,12 @@ namespace SelfUI.View
             catch (Exception ex)
             {
                 LogHandler.Log("CheckForPhotos ERROR: " + ex.Message);
+                if (IsLoaded)
+                {
+                    StartTimer();
+                    var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, string.Empty, 5);
+                    popup.ShowDialog();
+                }
             }
             finally
             {
