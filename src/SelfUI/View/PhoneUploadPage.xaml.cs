@@ -74,7 +74,7 @@ namespace SelfUI.View
                 ImgPhoneQR.Source = img;
             }
 
-            StartTimer();
+            if (_isPageActive) StartTimer();
         }
 
         [LogAspect]
@@ -272,6 +272,9 @@ namespace SelfUI.View
                         }
                     });
 
+                    if (vm.Captureds.Count < vm.RequiredPhotoCount)
+                        throw new Exception("Telefon fotoğraflarının hepsi alınamadı.");
+
                     Application.Current.Dispatcher.Invoke(() => vm.FilterCaptureds.Clear());
 
                     var firstImage = vm.Captureds.FirstOrDefault()?.Path;
@@ -329,6 +332,15 @@ namespace SelfUI.View
             catch (Exception ex)
             {
                 LogHandler.Log("CheckForPhotos ERROR: " + ex.Message, false);
+                if (_isPageActive)
+                {
+                    GridLoading.Visibility = Visibility.Collapsed;
+                    int remainingSeconds = _remainingSeconds;
+                    StartTimer();
+                    _remainingSeconds = remainingSeconds;
+                    var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, string.Empty, 5);
+                    popup.ShowDialog();
+                }
             }
             finally
             {
