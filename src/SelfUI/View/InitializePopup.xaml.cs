@@ -121,7 +121,10 @@ namespace SelfUI.View
                         await TemplateHandler.InitializeDeviceAsync(MainViewModel.Instance.Device).ConfigureAwait(false);
                         templateSuccess = true;
                     }
-                    catch { }
+                    catch (Exception templateEx)
+                    {
+                        LogHandler.Log($"Template Error: {templateEx.Message}", false);
+                    }
                 });
                 if (templateSuccess) CompleteStep(_templateStep, "Şablon dosyaları başarıyla render edildi.", true);
                 else CompleteStep(_templateStep, "Şablon dosyaları yüklenirken hata oluştu.", false);
@@ -277,7 +280,7 @@ namespace SelfUI.View
                             if (MainViewModel.Instance.Device.PosType == POS_TYPES.HUGIN)
                             {
                                 Manager.HuginHandlers.HuginHandler.Init();
-                                var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+                                using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                                 await Manager.HuginHandlers.HuginHandler.ConnectAsync(cts.Token).ConfigureAwait(false);
                                 posSuccess = Manager.HuginHandlers.HuginHandler.IsConnected;
                                 posInfo = posSuccess ? "POS terminaline bağlanıldı." : "POS terminaline ulaşılamadı.";
@@ -344,6 +347,8 @@ namespace SelfUI.View
             catch (Exception ex)
             {
                 LogHandler.Log($"Program yüklenirken beklenmedik bir hata oluştu: {ex.Message}", true);
+                NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, "Program yüklenirken beklenmedik bir hata oluştu.", 15);
+                popup.ShowDialog(); System.Windows.Application.Current.Shutdown();
             }
         }
     }
