@@ -30,6 +30,12 @@ namespace SelfUI.View
                     foreach (var device in devices) _allDevices.Add(device);
                     DeviceList.ItemsSource = _allDevices;
                 }
+                else
+                {
+                    var popup = new View.NotificationPopup(Enums.NOTIFICATION_TYPES.SystemError, "Sunucuya ulaşılamadı.", duration: 5);
+                    popup.ShowDialog();
+                    return;
+                }
                 LogHandler.Log("Device list loaded successfully via API.");
             }
             catch (Exception ex)
