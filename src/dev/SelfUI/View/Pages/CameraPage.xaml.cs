@@ -287,6 +287,7 @@ namespace SelfUI.View
                 Application.Current.Dispatcher.Invoke(() =>
                 {
                     BtnCapture.IsEnabled = true;
+                    BtnCapture.Visibility = Visibility.Visible;
                 });
                 LogHandler.Log("Error in Instance_OnSnapshot: " + ex.Message);
             }
@@ -440,6 +441,8 @@ namespace SelfUI.View
                         
                         Application.Current.Dispatcher.Invoke(() =>
                         {
+                            if (!_isPageActive) return;
+
                             vm.FilterCaptureds.Clear();
                             foreach(var tf in tempFilters)
                             {
