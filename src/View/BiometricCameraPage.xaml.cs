@@ -172,7 +172,7 @@ namespace SelfUI.View
                 {
                     bool usePreview = true;
                     var camResult = LogitechCameraHandler.Instance.Connect(vm.SelectedCameraIndex, usePreview, vm.Device.Camera.LogitechOrientation);
-                    if (!camResult.Success) return;
+                    if (!camResult.Success) { BtnCapture.IsEnabled = false; return; }
 
                     LogitechCameraHandler.Instance.OnFrameReceived += Instance_OnFrameReceived;
                     LogitechCameraHandler.Instance.OnSnapshot += Instance_OnSnapshot;
@@ -470,7 +470,7 @@ namespace SelfUI.View
                         // Barkod Üretimi
                         if (result.QR != null)
                         {
-                            var qrCodeBmp = ImageHandler.GenerateQRCode(vm.OrginalImageID.ToString(), 130, 130);
+                            using (var qrCodeBmp = ImageHandler.GenerateQRCode(vm.OrginalImageID.ToString(), 130, 130))
                             using (var ms = new MemoryStream())
                             {
                                 qrCodeBmp.Save(ms, ImageFormat.Png);
