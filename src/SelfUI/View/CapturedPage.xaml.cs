@@ -32,6 +32,7 @@ namespace SelfUI.View
         private int _cancelRemainingSeconds = 15;
         private bool _isUserCancelling = false;
         private int _nextStickerReplaceSlot = 0;
+        private static int _previewVersion = 0;
 
         public CapturedPage()
         {
@@ -789,6 +790,7 @@ namespace SelfUI.View
         /// <param name="resize">Specifies whether to resize the preview image. Default is false.</param>
         internal static void GeneratePreview(bool resize = false)
         {
+            int version = System.Threading.Interlocked.Increment(ref _previewVersion);
             var vm = MainViewModel.Instance;
             if (vm.Menu.Type == MENU_TYPES.PASSPHOTO)
                 vm.OrginalImageID = Guid.NewGuid();
@@ -822,13 +824,13 @@ namespace SelfUI.View
 
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
-                    vm.Preview = bitmapImage;
+                    if (version == _previewVersion) vm.Preview = bitmapImage;
                 });
 
                 _response.Image?.Dispose();
                 _response.QR?.Dispose();
             }
-            else
+            else if (version == _previewVersion)
             {
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
