@@ -144,6 +144,40 @@ namespace SelfUI.Tests
         }
 
         [Fact]
+        public void ThemeLayerComesFromTheSelectedThemeOnly()
+        {
+            string photo = SavePhoto(Color.Blue, Color.Blue);
+            string print = SavePhoto(Color.White, Color.White);
+            string otherLayer = SavePhoto(Color.Red, Color.Red);
+            try
+            {
+                var selected = new SelfUI.Models.ThemeModel { Print = print, IsSelected = true };
+                var other = new SelfUI.Models.ThemeModel { Print = print, Layer = otherLayer };
+                var menu = new SelfUI.Models.MenuModel();
+                menu.ThemeCategories.Add(new SelfUI.Models.ThemeCategoryModel { Themes = { selected, other } });
+                var request = new SelfUI.Models.ImageProcessRequest { SelectedMenu = menu, IsPreview = true, Captureds = new List<SelfUI.Models.CapturedModel> { new SelfUI.Models.CapturedModel { Path = photo } } };
+
+                foreach (Func<SelfUI.Models.ImageProcessRequest, SelfUI.Models.ImageProcessResponse> layout in new Func<SelfUI.Models.ImageProcessRequest, SelfUI.Models.ImageProcessResponse>[] { ImageHandler.SelfiRetro, ImageHandler.SelfiLove })
+                {
+                    SelfUI.Models.ImageProcessResponse response;
+                    // Mono cannot load MainViewModel (WPF fields): the first compile of a layout throws, later ones leave out its print-only branch.
+                    try { response = layout(request); }
+                    catch (TypeLoadException) { response = layout(request); }
+
+                    Assert.True(response.Success, response.Message);
+                    using (response.Image)
+                        Assert.Equal(Color.White.ToArgb(), response.Image.GetPixel(20, 1760).ToArgb());
+                }
+            }
+            finally
+            {
+                File.Delete(photo);
+                File.Delete(print);
+                File.Delete(otherLayer);
+            }
+        }
+
+        [Fact]
         public void CaptureScaleAndCropsGiveTheLayoutSize()
         {
             using (var frame = new Bitmap(1920, 1080))

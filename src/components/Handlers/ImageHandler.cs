@@ -97,7 +97,7 @@ namespace SelfUI.Handlers
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 3);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
                 var width = 1200;
                 var height = 1800;
@@ -183,7 +183,7 @@ namespace SelfUI.Handlers
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 4);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer))?.Layer;
+                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected)?.Layer;
                 
                 var width = 1200;
                 var height = 1800;
