@@ -365,7 +365,7 @@ namespace SelfUI.Handlers
                     printGraphics.TranslateTransform(-size1 * 11 / 2 + 230, -size1);
 
                     string qrUrl = string.IsNullOrWhiteSpace(request.Barcode) ? ApiHandler.DomainName : $"{ApiHandler.DomainName}/{request.Barcode}";
-                    var qr = GenerateQRCode(qrUrl, 60 * 3, 60 * 3);
+                    var qr = GenerateQRCode(request.Barcode, 60 * 3, 60 * 3);
 
                     printGraphics.TranslateTransform(size1 * 12 - 40, size1);
                     printGraphics.RotateTransform(270);
