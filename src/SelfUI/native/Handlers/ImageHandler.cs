@@ -336,7 +336,7 @@ namespace SelfUI.Handlers
                     {
                         var ov = new Bitmap(stk.Sticker);
                         if (stk.SlotIndex == 0) graphics.DrawImage(ov, 100, 250, 225, 225);
-                        if (stk.SlotIndex == 1) graphics.DrawImage(ov, 100, 1200, 225, 225);
+                        if (stk.SlotIndex == 1) graphics.DrawImage(ov, 100, 349, 225, 225);
                     }
                 }
 
