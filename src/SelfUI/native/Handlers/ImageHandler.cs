@@ -288,6 +288,7 @@ namespace SelfUI.Handlers
             string countryCode,
             string deviceName)
         {
+            Bitmap printableBitmap = null;
             try
             {
                 var slots = BuildCapturedSlots(request.Captureds, 2);
@@ -297,13 +298,13 @@ namespace SelfUI.Handlers
                 int photoW = (int)(size * 11.4);
                 int photoH = (int)(size * 13.6);
 
-                var passBitmap = new Bitmap(size * 7, size * 9);
-                var graphics = Graphics.FromImage(passBitmap);
-                var brush = new SolidBrush(Color.Black);
+                using var passBitmap = new Bitmap(size * 7, size * 9);
+                using var graphics = Graphics.FromImage(passBitmap);
+                using var brush = new SolidBrush(Color.Black);
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-                var p = FilterImage(slots[0].Path, request.FilterType);
-                var m = FilterImage(slots[1].Path, request.FilterType);
+                using var p = FilterImage(slots[0].Path, request.FilterType);
+                using var m = FilterImage(slots[1].Path, request.FilterType);
 
                 // Background fill
                 if (!string.IsNullOrEmpty(theme?.Print))
@@ -313,7 +314,8 @@ namespace SelfUI.Handlers
                     bgImg.UriSource = new Uri(theme.Print);
                     bgImg.CacheOption = BitmapCacheOption.OnLoad;
                     bgImg.EndInit();
-                    graphics.DrawImage(BitmapFromSource(bgImg), 0, 0, size * 7, size * 9);
+                    using var bg = BitmapFromSource(bgImg);
+                    graphics.DrawImage(bg, 0, 0, size * 7, size * 9);
                 }
 
                 // Two identical passport photos
@@ -334,14 +336,14 @@ namespace SelfUI.Handlers
 
                     foreach (var stk in stickers)
                     {
-                        var ov = new Bitmap(stk.Sticker);
+                        using var ov = new Bitmap(stk.Sticker);
                         if (stk.SlotIndex == 0) graphics.DrawImage(ov, 100, 250, 225, 225);
                         if (stk.SlotIndex == 1) graphics.DrawImage(ov, 100, 349, 225, 225);
                     }
                 }
 
-                Bitmap printableBitmap = new Bitmap(439 * 4, 591 * 4);
-                var printGraphics = Graphics.FromImage(printableBitmap);
+                printableBitmap = new Bitmap(439 * 4, 591 * 4);
+                using var printGraphics = Graphics.FromImage(printableBitmap);
                 printGraphics.DrawImage(passBitmap, 0, 0, 439 * 4, 591 * 4);
 
                 if (!request.IsPreview)
@@ -360,12 +362,12 @@ namespace SelfUI.Handlers
 
                     printGraphics.TranslateTransform(size1 * 11 / 2 - 230, size1 * 1);
                     printGraphics.RotateTransform(270);
-                    printGraphics.DrawString(countryCode, new Font("Courier New", size * 2 / 5, System.Drawing.FontStyle.Bold), brush1, new RectangleF(0, 0, size1 * 2, size1 / 2), new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
+                    printGraphics.DrawString(countryCode, font, brush1, new RectangleF(0, 0, size1 * 2, size1 / 2), new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
                     printGraphics.RotateTransform(-270);
                     printGraphics.TranslateTransform(-size1 * 11 / 2 + 230, -size1);
 
                     string qrUrl = string.IsNullOrWhiteSpace(request.Barcode) ? ApiHandler.DomainName : $"{ApiHandler.DomainName}/{request.Barcode}";
-                    var qr = GenerateQRCode(request.Barcode, 60 * 3, 60 * 3);
+                    using var qr = GenerateQRCode(request.Barcode, 60 * 3, 60 * 3);
 
                     printGraphics.TranslateTransform(size1 * 12 - 40, size1);
                     printGraphics.RotateTransform(270);
@@ -373,7 +375,9 @@ namespace SelfUI.Handlers
                     printGraphics.RotateTransform(-270);
                     printGraphics.TranslateTransform(-size1 * 12 + 40, -size1);
 
+                    brush1.Dispose();
                     brush1 = new SolidBrush(System.Drawing.Color.White);
+                    font.Dispose();
                     font = new Font("Courier New", 11 * 3, System.Drawing.FontStyle.Bold);
 
                     printGraphics.TranslateTransform(size1 * 11 / 2 - 300, size1 * 19 / 2 + 30);
@@ -381,6 +385,8 @@ namespace SelfUI.Handlers
                     printGraphics.DrawString(deviceName.ToLower(), font, brush1, new RectangleF(0, 0, size1 * 2, size1 / 2), new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center });
                     printGraphics.RotateTransform(-270);
                     printGraphics.TranslateTransform(-size1 * 11 / 2 + 300, -size1 * 19 / 2 - 30);
+                    brush1.Dispose();
+                    font.Dispose();
                 }
                 printGraphics.Dispose();
 
@@ -393,6 +399,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                printableBitmap?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" };
             }
         }
