@@ -207,8 +207,8 @@ namespace SelfUI.Handlers
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
                 Bitmap image = new Bitmap(1200, 1800);
-                Graphics graphics = Graphics.FromImage(image);
-                var brush = new SolidBrush(Color.Black);
+                using Graphics graphics = Graphics.FromImage(image);
+                using var brush = new SolidBrush(Color.Black);
 
                 // Theme background
                 if (!string.IsNullOrEmpty(theme?.Print))
@@ -217,10 +217,10 @@ namespace SelfUI.Handlers
                     graphics.DrawImage(bg, 0, 0, 1200, 1800);
                 }
 
-                var p = FilterImage(slots[0].Path, request.FilterType);
-                var m = FilterImage(slots[1].Path, request.FilterType);
-                var y = FilterImage(slots[2].Path, request.FilterType);
-                var k = FilterImage(slots[3].Path, request.FilterType);
+                using var p = FilterImage(slots[0].Path, request.FilterType);
+                using var m = FilterImage(slots[1].Path, request.FilterType);
+                using var y = FilterImage(slots[2].Path, request.FilterType);
+                using var k = FilterImage(slots[3].Path, request.FilterType);
 
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
