@@ -72,6 +72,7 @@ namespace SelfUI.Handlers
 
         public static async Task<ImageProcessResponse> ProcessPhotoBoothAi(ImageProcessRequest request)
         {
+            Bitmap canvas = null;
             try
             {
                 if (request.SelectedMenu == null)
@@ -88,7 +89,7 @@ namespace SelfUI.Handlers
                 PalleteModel palette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 ThemeModel theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes)?.FirstOrDefault(f => f.IsSelected);
 
-                Bitmap canvas = new Bitmap(1200, 1800);
+                canvas = new Bitmap(1200, 1800);
 
                 string imagePath = capturedSlots[0].Path;
                 Bitmap aiCropped = null;
@@ -115,6 +116,7 @@ namespace SelfUI.Handlers
                     }
                     else
                     {
+                        canvas.Dispose();
                         return new ImageProcessResponse
                         {
                             Success = false,
@@ -227,6 +229,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                canvas?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = $"Sistem Hatası: {ex.Message}" };
             }
         }
