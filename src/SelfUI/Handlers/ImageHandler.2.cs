@@ -17,6 +17,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiPrime(ImageProcessRequest request)
         {
+            Bitmap response = null;
             try
             {
                 var slots = BuildCapturedSlots(request.Captureds, 8);
@@ -24,7 +25,7 @@ namespace SelfUI.Handlers
                 var pallet = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes)?.FirstOrDefault(f => f.IsSelected);
 
-                var response = new Bitmap(1200, 1800);
+                response = new Bitmap(1200, 1800);
                 using (Graphics gr = Graphics.FromImage(response))
                 {
                     using (var brush = GetBrush(pallet?.Foreground))
@@ -121,6 +122,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                response?.Dispose();
                 return new ImageProcessResponse
                 {
                     Success = false,
@@ -132,6 +134,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiMix(ImageProcessRequest request)
         {
+            Bitmap response = null;
             try
             {
                 var slots = BuildCapturedSlots(request.Captureds, 9);
@@ -139,7 +142,7 @@ namespace SelfUI.Handlers
                 var pallet = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes)?.FirstOrDefault(f => f.IsSelected);
 
-                var response = new Bitmap(1200, 1800);
+                response = new Bitmap(1200, 1800);
                 using (Graphics gr = Graphics.FromImage(response))
                 {
                     using (var brush = GetBrush(pallet?.Foreground))
@@ -228,6 +231,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                response?.Dispose();
                 return new ImageProcessResponse
                 {
                     Success = false,

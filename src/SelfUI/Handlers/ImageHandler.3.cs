@@ -17,13 +17,14 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiPop(ImageProcessRequest request)
         {
+            Bitmap targetBitmap = null;
             try
             {
                 List<CapturedModel> capturedLocations = BuildCapturedSlots(request.Captureds, 2);
                 PalleteModel selectedPallet = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 ThemeModel selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                var targetBitmap = new Bitmap(1200, 1800);
+                targetBitmap = new Bitmap(1200, 1800);
                 using (var gTarget = Graphics.FromImage(targetBitmap))
                 {
                     using var brushForeground = GetBrush(selectedPallet?.Foreground);
@@ -97,19 +98,20 @@ namespace SelfUI.Handlers
                 Bitmap qr = request.IsPreview ? null : GenerateQRCode(request.Barcode, 130, 130);
                 return new ImageProcessResponse { Success = true, Image = targetBitmap, QR = qr, Message = "Success" };
             }
-            catch (Exception ex) { return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" }; }
+            catch (Exception ex) { targetBitmap?.Dispose(); return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" }; }
         }
 
         [LogAspect]
         public static ImageProcessResponse SelfiMax(ImageProcessRequest request)
         {
+            Bitmap targetBitmap = null;
             try
             {
                 List<CapturedModel> capturedLocations = BuildCapturedSlots(request.Captureds, 1);
                 PalleteModel selectedPallet = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 ThemeModel selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                var targetBitmap = new Bitmap(1200, 1800);
+                targetBitmap = new Bitmap(1200, 1800);
                 using (var gTarget = Graphics.FromImage(targetBitmap))
                 {
                     using var brushForeground = GetBrush(selectedPallet?.Foreground);
@@ -158,19 +160,20 @@ namespace SelfUI.Handlers
                 Bitmap qr = request.IsPreview ? null : GenerateQRCode(request.Barcode, 130, 130);
                 return new ImageProcessResponse { Success = true, Image = targetBitmap, QR = qr, Message = "Success" };
             }
-            catch (Exception ex) { return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" }; }
+            catch (Exception ex) { targetBitmap?.Dispose(); return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" }; }
         }
 
         [LogAspect]
         public static ImageProcessResponse SelfiBox(ImageProcessRequest request)
         {
+            Bitmap targetBitmap = null;
             try
             {
                 List<CapturedModel> capturedLocations = BuildCapturedSlots(request.Captureds, 4);
                 PalleteModel selectedPallet = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 ThemeModel selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                var targetBitmap = new Bitmap(1200, 1800);
+                targetBitmap = new Bitmap(1200, 1800);
                 using (var gTarget = Graphics.FromImage(targetBitmap))
                 {
                     using var brushForeground = GetBrush(selectedPallet?.Foreground);
@@ -234,7 +237,7 @@ namespace SelfUI.Handlers
                 Bitmap qr = request.IsPreview ? null : GenerateQRCode(request.Barcode, 130, 130);
                 return new ImageProcessResponse { Success = true, Image = targetBitmap, QR = qr, Message = "Success" };
             }
-            catch (Exception ex) { return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" }; }
+            catch (Exception ex) { targetBitmap?.Dispose(); return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" }; }
         }
 
         [LogAspect]

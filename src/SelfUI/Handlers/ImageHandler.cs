@@ -16,13 +16,14 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiLoop(ImageProcessRequest request)
         {
+            Bitmap bmp = null;
             try
             {
                 var captuers = BuildCapturedSlots(request.Captureds, 6);
                 var pallete = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                var bmp = new Bitmap(1200, 1800); // Print Size
+                bmp = new Bitmap(1200, 1800); // Print Size
                 using Graphics g = Graphics.FromImage(bmp);
 
                 using Brush brush = GetBrush(pallete?.Foreground);
@@ -92,6 +93,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                bmp?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" };
             }
         }
@@ -99,13 +101,14 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiWave(ImageProcessRequest request)
         {
+            Bitmap bmp = null;
             try
             {
                 var captuers = BuildCapturedSlots(request.Captureds, 6);
                 var pallete = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                var bmp = new Bitmap(1200, 1800); // Print Size
+                bmp = new Bitmap(1200, 1800); // Print Size
                 using Graphics g = Graphics.FromImage(bmp);
 
                 using Brush brush = GetBrush(pallete?.Foreground);
@@ -172,6 +175,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                bmp?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" };
             }
         }

@@ -22,6 +22,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiCard(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 2);
@@ -30,7 +31,7 @@ namespace SelfUI.Handlers
 
                 var width = 1200;
                 var height = 1800;
-                var image = new Bitmap(width, height);
+                image = new Bitmap(width, height);
                 using var graphics = Graphics.FromImage(image);
 
                 using var brush = GetBrush(selectedPalette?.Foreground);
@@ -85,6 +86,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse() { Success = false, Message = "Error: " + ex.Message };
             }
         }
@@ -92,6 +94,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiRetro(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 3);
@@ -101,7 +104,7 @@ namespace SelfUI.Handlers
 
                 var width = 1200;
                 var height = 1800;
-                var image = new Bitmap(width, height);
+                image = new Bitmap(width, height);
                 using var graphics = Graphics.FromImage(image);
 
                 using var brush = GetBrush(selectedPalette?.Foreground);
@@ -171,6 +174,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse() { Success = false, Message = "Error: " + ex.Message };
             }
         }
@@ -178,6 +182,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiLove(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 4);
@@ -187,7 +192,7 @@ namespace SelfUI.Handlers
                 
                 var width = 1200;
                 var height = 1800;
-                var image = new Bitmap(width, height);
+                image = new Bitmap(width, height);
                 using var graphics = Graphics.FromImage(image);
 
                 using var brush = GetBrush(selectedPalette?.Foreground);
@@ -232,6 +237,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse() { Success = false, Message = "Error: " + ex.Message };
             }
         }

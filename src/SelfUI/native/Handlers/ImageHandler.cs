@@ -28,12 +28,13 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse Filmark(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var slots = BuildCapturedSlots(request.Captureds, 3);
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                Bitmap image = new Bitmap(1200, 1800);
+                image = new Bitmap(1200, 1800);
                 using Graphics graphics = Graphics.FromImage(image);
                 using var brush = new SolidBrush(Color.Black);
 
@@ -96,6 +97,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" };
             }
         }
@@ -108,12 +110,13 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse CaribouStyle(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var slots = BuildCapturedSlots(request.Captureds, 2);
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                Bitmap image = new Bitmap(1200, 1800);
+                image = new Bitmap(1200, 1800);
                 using Graphics graphics = Graphics.FromImage(image);
                 using var brush = new SolidBrush(Color.Black);
 
@@ -188,6 +191,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" };
             }
         }
@@ -200,13 +204,14 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static async Task<ImageProcessResponse> SelfiDream(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 // Build slots — SelfiDream has 4 slots (0,1,2,3)
                 var slots = BuildCapturedSlots(request.Captureds, 4);
                 var theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
-                Bitmap image = new Bitmap(1200, 1800);
+                image = new Bitmap(1200, 1800);
                 using Graphics graphics = Graphics.FromImage(image);
                 using var brush = new SolidBrush(Color.Black);
 
@@ -272,6 +277,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse { Success = false, Message = $"Error: {ex.Message}" };
             }
         }

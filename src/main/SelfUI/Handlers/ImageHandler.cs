@@ -22,10 +22,11 @@ namespace SelfUI.Handlers
             List<CapturedModel> captureds = BuildCapturedSlots(request.Captureds, 5);
             PalleteModel pallete = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
             ThemeModel theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
+            System.Drawing.Bitmap bitmap = null;
             try
             {
                 // Create a new bitmap (1200x1800)
-                var bitmap = new System.Drawing.Bitmap(1200, 1800);
+                bitmap = new System.Drawing.Bitmap(1200, 1800);
                 var graphics = System.Drawing.Graphics.FromImage(bitmap);
 
                 try
@@ -124,6 +125,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                bitmap?.Dispose();
                 return new ImageProcessResponse
                 {
                     Success = false,
@@ -139,10 +141,11 @@ namespace SelfUI.Handlers
             PalleteModel pallete = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
             ThemeModel theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
+            System.Drawing.Bitmap bitmap = null;
             try
             {
                 // 1200x1800
-                var bitmap = new System.Drawing.Bitmap(1200, 1800);
+                bitmap = new System.Drawing.Bitmap(1200, 1800);
                 var graphics = System.Drawing.Graphics.FromImage(bitmap);
 
                 try
@@ -260,6 +263,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                bitmap?.Dispose();
                 return new ImageProcessResponse
                 {
                     Success = false,
@@ -275,10 +279,11 @@ namespace SelfUI.Handlers
             PalleteModel pallete = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
             ThemeModel theme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
+            System.Drawing.Bitmap bitmap = null;
             try
             {
                 // 12x18 cm (ratio 1200x1800)
-                var bitmap = new System.Drawing.Bitmap(1200, 1800);
+                bitmap = new System.Drawing.Bitmap(1200, 1800);
                 var graphics = System.Drawing.Graphics.FromImage(bitmap);
 
                 try
@@ -377,6 +382,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                bitmap?.Dispose();
                 return new ImageProcessResponse
                 {
                     Success = false,
