@@ -627,7 +627,7 @@ namespace SelfUI.ViewModel
             if (vm.OrginalPrintImage != null)
             {
                 var codecInfo = ImageCodecInfo.GetImageDecoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
-                var encoderParams = new EncoderParameters(1);
+                using var encoderParams = new EncoderParameters(1);
                 encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
 
                 if (!string.IsNullOrEmpty(vm.OrginalPrintImagePath))
