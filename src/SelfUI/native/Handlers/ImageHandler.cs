@@ -469,6 +469,7 @@ namespace SelfUI.Handlers
             }
             catch
             {
+                filtered.Dispose();
                 return (Bitmap)original.Clone();
             }
             return filtered;
