@@ -22,6 +22,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiCard(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 2);
@@ -30,7 +31,7 @@ namespace SelfUI.Handlers
 
                 var width = 1200;
                 var height = 1800;
-                var image = new Bitmap(width, height);
+                image = new Bitmap(width, height);
                 using var graphics = Graphics.FromImage(image);
 
                 using var brush = GetBrush(selectedPalette?.Foreground);
@@ -85,6 +86,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse() { Success = false, Message = "Error: " + ex.Message };
             }
         }
@@ -92,16 +94,17 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiRetro(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 3);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer));
+                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
 
                 var width = 1200;
                 var height = 1800;
-                var image = new Bitmap(width, height);
+                image = new Bitmap(width, height);
                 using var graphics = Graphics.FromImage(image);
 
                 using var brush = GetBrush(selectedPalette?.Foreground);
@@ -171,6 +174,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse() { Success = false, Message = "Error: " + ex.Message };
             }
         }
@@ -178,16 +182,17 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static ImageProcessResponse SelfiLove(ImageProcessRequest request)
         {
+            Bitmap image = null;
             try
             {
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 4);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => !string.IsNullOrEmpty(f.Layer))?.Layer;
+                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected)?.Layer;
                 
                 var width = 1200;
                 var height = 1800;
-                var image = new Bitmap(width, height);
+                image = new Bitmap(width, height);
                 using var graphics = Graphics.FromImage(image);
 
                 using var brush = GetBrush(selectedPalette?.Foreground);
@@ -232,6 +237,7 @@ namespace SelfUI.Handlers
             }
             catch (Exception ex)
             {
+                image?.Dispose();
                 return new ImageProcessResponse() { Success = false, Message = "Error: " + ex.Message };
             }
         }
