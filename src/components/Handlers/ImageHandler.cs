@@ -100,7 +100,7 @@ namespace SelfUI.Handlers
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 3);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
+                var customTheme = selectedTheme;
 
                 var width = 1200;
                 var height = 1800;
@@ -188,7 +188,7 @@ namespace SelfUI.Handlers
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 4);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected)?.Layer;
+                var customTheme = selectedTheme?.Layer;
                 
                 var width = 1200;
                 var height = 1800;
