@@ -622,27 +622,26 @@ namespace SelfUI.ViewModel
         /// </summary>
         public void CloseSession()
         {
-            var vm = this;
             // Baskı hazırlığı (Her zaman Senkron işlenmeli ki yüklenince path ve CameraLastImagePath hazır olsun)
-            if (vm.OrginalPrintImage != null)
+            if (OrginalPrintImage != null)
             {
                 var codecInfo = ImageCodecInfo.GetImageDecoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
                 using var encoderParams = new EncoderParameters(1);
                 encoderParams.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, 100L);
 
-                if (!string.IsNullOrEmpty(vm.OrginalPrintImagePath))
-                    vm.OrginalPrintImage.Save(vm.OrginalPrintImagePath, codecInfo, encoderParams);
+                if (!string.IsNullOrEmpty(OrginalPrintImagePath))
+                    OrginalPrintImage.Save(OrginalPrintImagePath, codecInfo, encoderParams);
 
                 // Eğer menü PassPhoto ise ve geçici biyometrik QR kodu varsa onu da kaydet
-                if (vm.Menu.Type == MENU_TYPES.PASSPHOTO && vm.OrginalPrintBiometricQRImage != null && !string.IsNullOrEmpty(vm.OrginalPrintBiometricQRImagePath))
+                if (Menu.Type == MENU_TYPES.PASSPHOTO && OrginalPrintBiometricQRImage != null && !string.IsNullOrEmpty(OrginalPrintBiometricQRImagePath))
                 {
-                    vm.OrginalPrintBiometricQRImage.Save(vm.OrginalPrintBiometricQRImagePath, codecInfo, encoderParams);
+                    OrginalPrintBiometricQRImage.Save(OrginalPrintBiometricQRImagePath, codecInfo, encoderParams);
                 }
 
-                int marginX = vm.Device.Printer.MarginX;
-                int marginY = vm.Device.Printer.MarginY;
+                int marginX = Device.Printer.MarginX;
+                int marginY = Device.Printer.MarginY;
 
-                using (var printBitmap = new System.Drawing.Bitmap(vm.OrginalPrintImage.Width + marginX, vm.OrginalPrintImage.Height + marginY))
+                using (var printBitmap = new System.Drawing.Bitmap(OrginalPrintImage.Width + marginX, OrginalPrintImage.Height + marginY))
                 {
                     printBitmap.SetResolution(300, 300);
 
@@ -650,20 +649,20 @@ namespace SelfUI.ViewModel
                     {
                         g.Clear(System.Drawing.Color.White);
 
-                        switch (vm.Device.Printer.Type)
+                        switch (Device.Printer.Type)
                         {
                             case PRINTER_TYPES.DNP:
-                                g.DrawImage(vm.OrginalPrintImage, new System.Drawing.Rectangle(marginX, marginY, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                g.DrawImage(OrginalPrintImage, new System.Drawing.Rectangle(marginX, marginY, OrginalPrintImage.Width, OrginalPrintImage.Height));
                                 break;
                             case PRINTER_TYPES.KODAK:
-                                g.DrawImage(vm.OrginalPrintImage, new System.Drawing.Rectangle(marginX, 0, vm.OrginalPrintImage.Width, vm.OrginalPrintImage.Height));
+                                g.DrawImage(OrginalPrintImage, new System.Drawing.Rectangle(marginX, 0, OrginalPrintImage.Width, OrginalPrintImage.Height));
                                 break;
                         }
                     }
 
-                    if (vm.Device.Printer.Type == PRINTER_TYPES.KODAK) printBitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
-                    if (!string.IsNullOrEmpty(vm.ShiftedPrintImagePath))
-                        printBitmap.Save(vm.ShiftedPrintImagePath, codecInfo, encoderParams);
+                    if (Device.Printer.Type == PRINTER_TYPES.KODAK) printBitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate90FlipNone);
+                    if (!string.IsNullOrEmpty(ShiftedPrintImagePath))
+                        printBitmap.Save(ShiftedPrintImagePath, codecInfo, encoderParams);
                 }
             }
         }
@@ -673,32 +672,31 @@ namespace SelfUI.ViewModel
         /// </summary>
         public async Task UploadImageAsync()
         {
-            var vm = this;
             // Sunucuya yükleme
-            string uploadPath = vm.OrginalPrintImagePath;
+            string uploadPath = OrginalPrintImagePath;
 
-            if (vm.Menu.Type == MENU_TYPES.PASSPHOTO && !string.IsNullOrEmpty(vm.OrginalPrintBiometricQRImagePath) && File.Exists(vm.OrginalPrintBiometricQRImagePath))
+            if (Menu.Type == MENU_TYPES.PASSPHOTO && !string.IsNullOrEmpty(OrginalPrintBiometricQRImagePath) && File.Exists(OrginalPrintBiometricQRImagePath))
             {
-                uploadPath = vm.OrginalPrintBiometricQRImagePath; // Yüklenecek fotoğrafı geçici biyometrik QR ile değiştir
+                uploadPath = OrginalPrintBiometricQRImagePath; // Yüklenecek fotoğrafı geçici biyometrik QR ile değiştir
             }
 
             if (!string.IsNullOrEmpty(uploadPath) && File.Exists(uploadPath))
             {
                 string base64 = Convert.ToBase64String(File.ReadAllBytes(uploadPath));
-                string camBase64 = (!string.IsNullOrEmpty(vm.CameraLastImagePath) && File.Exists(vm.CameraLastImagePath))
-                    ? Convert.ToBase64String(File.ReadAllBytes(vm.CameraLastImagePath))
+                string camBase64 = (!string.IsNullOrEmpty(CameraLastImagePath) && File.Exists(CameraLastImagePath))
+                    ? Convert.ToBase64String(File.ReadAllBytes(CameraLastImagePath))
                     : "";
 
                 string coreFileName = System.IO.Path.GetFileNameWithoutExtension(uploadPath);
 
-                await ApiHandler.UploadDigitalPhotoAsync(base64, camBase64, coreFileName, vm.Device.DeviceName).ConfigureAwait(false);
+                await ApiHandler.UploadDigitalPhotoAsync(base64, camBase64, coreFileName, Device.DeviceName).ConfigureAwait(false);
 
-                if (!string.IsNullOrEmpty(vm.PosReceiptBase64))
+                if (!string.IsNullOrEmpty(PosReceiptBase64))
                 {
-                    await ApiHandler.UploadReceiptAsync(vm.PosReceiptBase64, coreFileName, vm.Device.DeviceName).ConfigureAwait(false);
+                    await ApiHandler.UploadReceiptAsync(PosReceiptBase64, coreFileName, Device.DeviceName).ConfigureAwait(false);
                 }
 
-                await ApiHandler.UpdateRemainPaperAsync(vm.Device.Id, vm.Device.RemainPaper).ConfigureAwait(false);
+                await ApiHandler.UpdateRemainPaperAsync(Device.Id, Device.RemainPaper).ConfigureAwait(false);
             }
         }
 
