@@ -73,7 +73,7 @@ namespace SelfUI.View
                 popup.ShowDialog();
                 if (popup.DialogResult == false)
                 {
-                    MainViewModel.Instance.NextCameraPage();
+                    MainViewModel.Instance.ShowSliderPage();
                     DialogResult = true;
                 }
                 else

@@ -703,7 +703,7 @@ namespace SelfUI.ViewModel
         /// <summary>
         /// Oturum bittiğinde açılış sayfasına döner (yeni müşteri için önbellek orada temizlenir).
         /// </summary>
-        public void NextCameraPage()
+        public void ShowSliderPage()
         {
             CurrentPage = new SliderPage();
         }

@@ -235,7 +235,7 @@ namespace SelfUI.View
                                 var popup = new PrinterPopup { };
                                 popup.ShowDialog();
 
-                                MainViewModel.Instance.NextCameraPage();
+                                MainViewModel.Instance.ShowSliderPage();
                                 this.DialogResult = true;
                             }
                             else
@@ -285,7 +285,7 @@ namespace SelfUI.View
                                 var popup = new PrinterPopup { };
                                 popup.ShowDialog();
 
-                                MainViewModel.Instance.NextCameraPage();
+                                MainViewModel.Instance.ShowSliderPage();
                                 this.DialogResult = true;
                             }
                             else
