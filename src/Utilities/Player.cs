@@ -103,8 +103,6 @@ namespace SelfUI.Utilities
         [LogAspect]
         public static void SetVolume(int vol)
         {
-            int sessionVolume = vol;
-
             System.Threading.Tasks.Task.Run(() =>
             {
                 try
@@ -115,7 +113,7 @@ namespace SelfUI.Utilities
                         volumecontroller.Down();
                         System.Threading.Thread.Sleep(5);
                     }
-                    int steps = (sessionVolume * 10) / 2;
+                    int steps = (vol * 10) / 2;
                     for (int i = 0; i < steps; i++)
                     {
                         volumecontroller.Up();
