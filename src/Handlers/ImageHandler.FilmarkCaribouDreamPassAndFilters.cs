@@ -38,9 +38,9 @@ namespace SelfUI.Handlers
                 using Graphics graphics = Graphics.FromImage(image);
                 using var brush = new SolidBrush(Color.Black);
 
-                using var p = FilterImage(slots[0].Path, request.FilterType);
-                using var m = FilterImage(slots[1].Path, request.FilterType);
-                using var y = FilterImage(slots[2].Path, request.FilterType);
+                using var photo1 = FilterImage(slots[0].Path, request.FilterType);
+                using var photo2 = FilterImage(slots[1].Path, request.FilterType);
+                using var photo3 = FilterImage(slots[2].Path, request.FilterType);
 
                 // Theme background
                 if (!string.IsNullOrEmpty(theme?.Print))
@@ -54,9 +54,9 @@ namespace SelfUI.Handlers
                 // Three captured slots — stacked vertically
                 var capturedPositions = new (Bitmap img, Point pos)[]
                 {
-                    (p, new Point(300, 300)),
-                    (m, new Point(300, 860)),
-                    (y, new Point(300, 1420))
+                    (photo1, new Point(300, 300)),
+                    (photo2, new Point(300, 860)),
+                    (photo3, new Point(300, 1420))
                 };
                 foreach (var (img, pos) in capturedPositions)
                     DrawCapturedImage(graphics, img, pos, new Size(520, 520));
@@ -120,8 +120,8 @@ namespace SelfUI.Handlers
                 using Graphics graphics = Graphics.FromImage(image);
                 using var brush = new SolidBrush(Color.Black);
 
-                using var p = FilterImage(slots[0].Path, request.FilterType);
-                using var m = FilterImage(slots[1].Path, request.FilterType);
+                using var photo1 = FilterImage(slots[0].Path, request.FilterType);
+                using var photo2 = FilterImage(slots[1].Path, request.FilterType);
 
                 // Theme background
                 if (!string.IsNullOrEmpty(theme?.Print))
@@ -135,10 +135,10 @@ namespace SelfUI.Handlers
                 // 4 print slots: top-left, bottom-left, top-right, bottom-right (mirrored)
                 var capturedPositions = new (Bitmap img, Point pos)[]
                 {
-                    (p, new Point(300,  300)),  // SLOT0 top-left
-                    (m, new Point(300,  1420)), // SLOT1 bottom-left
-                    (p, new Point(900,  300)),  // SLOT0 top-right
-                    (m, new Point(900,  1420)), // SLOT1 bottom-right
+                    (photo1, new Point(300,  300)),  // SLOT0 top-left
+                    (photo2, new Point(300,  1420)), // SLOT1 bottom-left
+                    (photo1, new Point(900,  300)),  // SLOT0 top-right
+                    (photo2, new Point(900,  1420)), // SLOT1 bottom-right
                 };
                 foreach (var (img, pos) in capturedPositions)
                     DrawCapturedImage(graphics, img, pos, new Size(520, 520));
@@ -222,20 +222,20 @@ namespace SelfUI.Handlers
                     graphics.DrawImage(bg, 0, 0, 1200, 1800);
                 }
 
-                using var p = FilterImage(slots[0].Path, request.FilterType);
-                using var m = FilterImage(slots[1].Path, request.FilterType);
-                using var y = FilterImage(slots[2].Path, request.FilterType);
-                using var k = FilterImage(slots[3].Path, request.FilterType);
+                using var photo1 = FilterImage(slots[0].Path, request.FilterType);
+                using var photo2 = FilterImage(slots[1].Path, request.FilterType);
+                using var photo3 = FilterImage(slots[2].Path, request.FilterType);
+                using var photo4 = FilterImage(slots[3].Path, request.FilterType);
 
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
                 // 4 photos in 4 positions
                 var capturedPositions = new (Bitmap img, Point pos)[]
                 {
-                    (p, new Point(300, 300)),
-                    (m, new Point(300, 860)),
-                    (y, new Point(300, 1420)),
-                    (k, new Point(900, 300))
+                    (photo1, new Point(300, 300)),
+                    (photo2, new Point(300, 860)),
+                    (photo3, new Point(300, 1420)),
+                    (photo4, new Point(900, 300))
                 };
                 foreach (var (img, pos) in capturedPositions)
                     DrawCapturedImage(graphics, img, pos, new Size(520, 520));
@@ -309,8 +309,8 @@ namespace SelfUI.Handlers
                 using var brush = new SolidBrush(Color.Black);
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
 
-                using var p = FilterImage(slots[0].Path, request.FilterType);
-                using var m = FilterImage(slots[1].Path, request.FilterType);
+                using var photo1 = FilterImage(slots[0].Path, request.FilterType);
+                using var photo2 = FilterImage(slots[1].Path, request.FilterType);
 
                 // Background fill
                 if (!string.IsNullOrEmpty(theme?.Print))
@@ -325,10 +325,10 @@ namespace SelfUI.Handlers
                 }
 
                 // Two identical passport photos
-                using (var img1 = BitmapHelper.CropToAspect(p, 502, 596))
+                using (var img1 = BitmapHelper.CropToAspect(photo1, 502, 596))
                     graphics.DrawImage(img1, size * 2, size * 2, photoW, photoH);
 
-                using (var img2 = BitmapHelper.CropToAspect(m, 502, 596))
+                using (var img2 = BitmapHelper.CropToAspect(photo2, 502, 596))
                     graphics.DrawImage(img2, size * 2, size * 42 / 10f, photoW, photoH);
 
                 // Stickers
