@@ -196,12 +196,12 @@ namespace SelfUI.Handlers
                         }
 
                         // Sticker overlays
-                        var selectedStickers2 = (request.SelectedMenu.StickerCategories?
+                        var selectedStickers = (request.SelectedMenu.StickerCategories?
                             .SelectMany(c => c.Stickers)
                             .Where(f => f.IsSelected && f.SlotIndex.HasValue)
                             .OrderBy(f => f.SlotIndex.Value)
                             .ToList()) ?? new List<StickerModel>();
-                        foreach (var item in selectedStickers2)
+                        foreach (var item in selectedStickers)
                         {
                             using (var bmp = new Bitmap(item.Sticker))
                             {
