@@ -45,14 +45,14 @@ namespace SelfUI.Handlers
 
                     var slots = new[]
                     {
-                        (Image: image1, Top: new Point(300, 480)),
-                        (Image: image2, Top: new Point(300, 1220)),
-                        (Image: image1, Top: new Point(900, 480)),
-                        (Image: image2, Top: new Point(900, 1220))
+                        (Image: image1, Center: new Point(300, 480)),
+                        (Image: image2, Center: new Point(300, 1220)),
+                        (Image: image1, Center: new Point(900, 480)),
+                        (Image: image2, Center: new Point(900, 1220))
                     };
 
                     foreach (var slot in slots)
-                        DrawCapturedImage(gTarget, slot.Image, slot.Top, new Size(550, 700));
+                        DrawCapturedImage(gTarget, slot.Image, slot.Center, new Size(550, 700));
 
                     if (!request.IsPreview)
                     {
@@ -196,14 +196,14 @@ namespace SelfUI.Handlers
 
                     var slots = new[]
                     {
-                        (Image: image1, Top: new Point(325, 625)),
-                        (Image: image2, Top: new Point(875, 625)),
-                        (Image: image3, Top: new Point(325, 1175)),
-                        (Image: image4, Top: new Point(875, 1175))
+                        (Image: image1, Center: new Point(325, 625)),
+                        (Image: image2, Center: new Point(875, 625)),
+                        (Image: image3, Center: new Point(325, 1175)),
+                        (Image: image4, Center: new Point(875, 1175))
                     };
 
                     foreach (var slot in slots)
-                        DrawCapturedImage(gTarget, slot.Image, slot.Top, new Size(520, 520));
+                        DrawCapturedImage(gTarget, slot.Image, slot.Center, new Size(520, 520));
 
                     if (!request.IsPreview)
                     {
