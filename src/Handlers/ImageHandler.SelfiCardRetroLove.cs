@@ -76,9 +76,9 @@ namespace SelfUI.Handlers
 
                 foreach (var sticker in stickers)
                 {
-                    using var image3 = new Bitmap(sticker.Sticker);
-                    if (sticker.SlotIndex == 0) DrawOverlay(graphics, image3, new Point(255, 750), new Size(190, 190), true);
-                    if (sticker.SlotIndex == 1) DrawOverlay(graphics, image3, new Point(255, 1655), new Size(190, 190), true);
+                    using var stickerImage = new Bitmap(sticker.Sticker);
+                    if (sticker.SlotIndex == 0) DrawOverlay(graphics, stickerImage, new Point(255, 750), new Size(190, 190), true);
+                    if (sticker.SlotIndex == 1) DrawOverlay(graphics, stickerImage, new Point(255, 1655), new Size(190, 190), true);
                 }
                 
                 var imageBarcode = request.IsPreview ? null : GenerateQRCode(request.Barcode, 130, 130);
@@ -151,21 +151,21 @@ namespace SelfUI.Handlers
 
                 foreach (var sticker in stickers)
                 {
-                    using var image4 = new Bitmap(sticker.Sticker);
+                    using var stickerImage = new Bitmap(sticker.Sticker);
                     if (sticker.SlotIndex == 0)
                     {
-                        DrawOverlay(graphics, image4, new Point(110, 510), new Size(190, 190), false);
-                        DrawOverlay(graphics, image4, new Point(710, 510), new Size(190, 190), false);
+                        DrawOverlay(graphics, stickerImage, new Point(110, 510), new Size(190, 190), false);
+                        DrawOverlay(graphics, stickerImage, new Point(710, 510), new Size(190, 190), false);
                     }
                     if (sticker.SlotIndex == 1)
                     {
-                        DrawOverlay(graphics, image4, new Point(490, 1070), new Size(190, 190), false);
-                        DrawOverlay(graphics, image4, new Point(1090, 1070), new Size(190, 190), false);
+                        DrawOverlay(graphics, stickerImage, new Point(490, 1070), new Size(190, 190), false);
+                        DrawOverlay(graphics, stickerImage, new Point(1090, 1070), new Size(190, 190), false);
                     }
                     if (sticker.SlotIndex == 2)
                     {
-                        DrawOverlay(graphics, image4, new Point(110, 1630), new Size(190, 190), false);
-                        DrawOverlay(graphics, image4, new Point(710, 1630), new Size(190, 190), false);
+                        DrawOverlay(graphics, stickerImage, new Point(110, 1630), new Size(190, 190), false);
+                        DrawOverlay(graphics, stickerImage, new Point(710, 1630), new Size(190, 190), false);
                     }
                 }
                 
