@@ -100,7 +100,6 @@ namespace SelfUI.Handlers
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 3);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = selectedTheme;
 
                 var width = 1200;
                 var height = 1800;
@@ -124,9 +123,9 @@ namespace SelfUI.Handlers
                 
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 foreach (var (img, point) in new[] { (image1, new Point(300, 306)), (image2, new Point(300, 883)), (image3, new Point(300, 1460)), (image1, new Point(900, 306)), (image2, new Point(900, 883)), (image3, new Point(900, 1460)) }) DrawCapturedImage(graphics, img, point, new Size(530, 542), 0, false, true);
-                if (!string.IsNullOrEmpty(customTheme?.Layer))
+                if (!string.IsNullOrEmpty(selectedTheme?.Layer))
                 {
-                    using var layer1 = new Bitmap(customTheme.Layer);
+                    using var layer1 = new Bitmap(selectedTheme.Layer);
                     graphics.DrawImage(layer1, 0, 0, width, height);
                 }
                 if (!request.IsPreview)
@@ -188,7 +187,6 @@ namespace SelfUI.Handlers
                 var captureds = BuildCapturedSlots(request.Captureds, requiredCount: 4);
                 var selectedPalette = request.SelectedMenu.Pallets?.FirstOrDefault(f => f.IsSelected);
                 var selectedTheme = request.SelectedMenu.ThemeCategories?.SelectMany(c => c.Themes).FirstOrDefault(f => f.IsSelected);
-                var customTheme = selectedTheme?.Layer;
                 
                 var width = 1200;
                 var height = 1800;
@@ -213,9 +211,9 @@ namespace SelfUI.Handlers
 
                 graphics.SmoothingMode = SmoothingMode.AntiAlias;
                 foreach (var (img, point) in new[] { (image1, new Point(300, 229)), (image2, new Point(300, 662)), (image3, new Point(300, 1095)), (image4, new Point(300, 1528)), (image1, new Point(900, 229)), (image2, new Point(900, 662)), (image3, new Point(900, 1095)), (image4, new Point(900, 1528)) }) DrawCapturedImage(graphics, img, point, new Size(550, 408), 50, false, true);
-                if (!string.IsNullOrEmpty(customTheme))
+                if (!string.IsNullOrEmpty(selectedTheme?.Layer))
                 {
-                    using var layer1 = new Bitmap(customTheme);
+                    using var layer1 = new Bitmap(selectedTheme.Layer);
                     graphics.DrawImage(layer1, 0, 0, width, height);
                 }
                 if (!request.IsPreview)
