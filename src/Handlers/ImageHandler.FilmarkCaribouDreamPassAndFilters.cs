@@ -479,8 +479,7 @@ namespace SelfUI.Handlers
         public static Bitmap MakeGrayScale(Bitmap original)
         {
             Grayscale filter = new Grayscale(0.3, 0.59, 0.11);
-            var result = filter.Apply(original);
-            return result;
+            return filter.Apply(original);
         }
 
         [LogAspect]
