@@ -216,7 +216,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static Bitmap ScaleByHeight(Bitmap bmp, int height)
         {
-            int width = (int)(bmp.Width * ((float)height / (float)bmp.Height));
+            int width = (int)(bmp.Width * ((float)height / bmp.Height));
 
             Bitmap canvas = new Bitmap(width, height);
 
@@ -231,7 +231,7 @@ namespace SelfUI.Handlers
         [LogAspect]
         public static Bitmap ScaleByWidth(Bitmap bmp, int width)
         {
-            int height = (int)(bmp.Height * ((float)width / (float)bmp.Width));
+            int height = (int)(bmp.Height * ((float)width / bmp.Width));
 
             Bitmap canvas = new Bitmap(width, height);
 
