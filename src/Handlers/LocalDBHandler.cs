@@ -442,8 +442,7 @@ namespace SelfUI.Handlers
                                                                   .FirstOrDefault();
                             if (paperOptionRow != null)
                             {
-                                int price = Convert.ToInt32(paperOptionRow["Price"]);
-                                menuModel.Price = price;
+                                menuModel.Price = Convert.ToInt32(paperOptionRow["Price"]);
                                 menuModel.Currency = paperOptionRow["Currency"]?.ToString();
                                 menuModel.Count = Convert.ToInt32(paperOptionRow["Count"]);
                             }
