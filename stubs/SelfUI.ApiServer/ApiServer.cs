@@ -126,46 +126,46 @@ namespace SelfUI.ApiServer
 
         private Reply Route(HttpListenerRequest request)
         {
-            string[] s = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
-            string m = request.HttpMethod;
+            string[] segments = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
+            string method = request.HttpMethod;
             int.TryParse(request.QueryString["deviceId"], out int deviceId);
 
-            if (m == "GET" && Is(s, "api", "ping"))
+            if (method == "GET" && Is(segments, "api", "ping"))
                 return Json(200, new { Status = true, Time = DateTime.Now });
-            if (m == "GET" && Is(s, "api", "devices"))
+            if (method == "GET" && Is(segments, "api", "devices"))
                 return Json(200, Rows("TB_DEVICE").Select(r => new { Id = (int)r["Id"], DeviceName = (string)r["DeviceName"], Location = (string)r["Location"] }));
-            if (m == "GET" && Is(s, "api", "devices", "*", "tables"))
-                return DeviceTables(ToInt(s[2]));
-            if (m == "POST" && Is(s, "api", "devices", "*", "remain-paper"))
-                return RemainPaper(ToInt(s[2]), ReadJson(request));
-            if (m == "GET" && Is(s, "api", "logs", "*", "*"))
-                return LogExists(s[2], s[3], deviceId);
-            if (m == "POST" && Is(s, "api", "logs", "*"))
-                return InsertLog(s[2], ReadJson(request), deviceId);
-            if (m == "GET" && Is(s, "api", "coupons", "*"))
-                return CheckCoupon(s[2], ToInt(request.QueryString["menuType"]), deviceId);
-            if (m == "POST" && Is(s, "api", "coupons", "*", "use"))
-                return UseCoupon(ToInt(s[2]), deviceId);
-            if (m == "POST" && Is(s, "api", "phone-sessions"))
+            if (method == "GET" && Is(segments, "api", "devices", "*", "tables"))
+                return DeviceTables(ToInt(segments[2]));
+            if (method == "POST" && Is(segments, "api", "devices", "*", "remain-paper"))
+                return RemainPaper(ToInt(segments[2]), ReadJson(request));
+            if (method == "GET" && Is(segments, "api", "logs", "*", "*"))
+                return LogExists(segments[2], segments[3], deviceId);
+            if (method == "POST" && Is(segments, "api", "logs", "*"))
+                return InsertLog(segments[2], ReadJson(request), deviceId);
+            if (method == "GET" && Is(segments, "api", "coupons", "*"))
+                return CheckCoupon(segments[2], ToInt(request.QueryString["menuType"]), deviceId);
+            if (method == "POST" && Is(segments, "api", "coupons", "*", "use"))
+                return UseCoupon(ToInt(segments[2]), deviceId);
+            if (method == "POST" && Is(segments, "api", "phone-sessions"))
                 return CreatePhoneSession(ReadJson(request));
-            if (m == "GET" && Is(s, "api", "phone-sessions", "*"))
-                return PhoneSessionPhotos(s[2], deviceId);
-            if (m == "POST" && Is(s, "api", "phone-sessions", "*", "photos", "*"))
-                return UploadPhonePhoto(s[2], ToInt(s[4]), ReadBytes(request));
-            if (m == "GET" && s.Length > 1 && s[0] == "uploads")
-                return UploadedFile(string.Join("/", s.Skip(1)));
-            if (m == "POST" && Is(s, "api", "printed-logs"))
+            if (method == "GET" && Is(segments, "api", "phone-sessions", "*"))
+                return PhoneSessionPhotos(segments[2], deviceId);
+            if (method == "POST" && Is(segments, "api", "phone-sessions", "*", "photos", "*"))
+                return UploadPhonePhoto(segments[2], ToInt(segments[4]), ReadBytes(request));
+            if (method == "GET" && segments.Length > 1 && segments[0] == "uploads")
+                return UploadedFile(string.Join("/", segments.Skip(1)));
+            if (method == "POST" && Is(segments, "api", "printed-logs"))
                 return AddPrintedLog(ReadJson(request));
-            if (m == "POST" && Is(s, "api", "uploads", "digital-photo"))
+            if (method == "POST" && Is(segments, "api", "uploads", "digital-photo"))
                 return SaveUploads(ReadJson(request), "digital", ("Print", ""), ("Camera", "_camera"));
-            if (m == "POST" && Is(s, "api", "uploads", "receipt"))
+            if (method == "POST" && Is(segments, "api", "uploads", "receipt"))
                 return SaveUploads(ReadJson(request), "receipts", ("Receipt", ""));
-            if (m == "POST" && Is(s, "api", "biometric"))
+            if (method == "POST" && Is(segments, "api", "biometric"))
                 return Biometric(ReadJson(request));
-            if (m == "POST" && Is(s, "api", "ai-image"))
+            if (method == "POST" && Is(segments, "api", "ai-image"))
                 return AiImage(ReadJson(request));
 
-            return Error(404, "Bulunamadı: " + m + " " + request.Url.AbsolutePath);
+            return Error(404, "Bulunamadı: " + method + " " + request.Url.AbsolutePath);
         }
 
         private Reply DeviceTables(int deviceId)
