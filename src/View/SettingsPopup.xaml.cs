@@ -98,7 +98,7 @@ namespace SelfUI.View
         }
 
         [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
             if (password.Password != MaintenancePassword)
@@ -135,7 +135,7 @@ namespace SelfUI.View
         #endregion
 
         [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void BtnExit_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
             if (password.Password != MaintenancePassword)
@@ -147,7 +147,7 @@ namespace SelfUI.View
         }
 
         [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
-        private void Button_Click_4(object sender, RoutedEventArgs e)
+        private void BtnUpdate_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
             ResetTimer(); // Pop-up açık kalsın, otomatik kapanmasın
