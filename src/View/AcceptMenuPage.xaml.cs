@@ -160,7 +160,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void BtnDiscount_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -175,7 +175,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private async void Button_Click(object sender, RoutedEventArgs e)
+        private async void BtnConfirm_Click(object sender, RoutedEventArgs e)
         {
             if (_isProcessing) return;
             _isProcessing = true;

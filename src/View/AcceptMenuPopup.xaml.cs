@@ -120,7 +120,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private async void Button_Click(object sender, RoutedEventArgs e)
+        private async void BtnConfirm_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -174,7 +174,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void BtnDiscount_Click(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void ClosePopup_Click(object sender, RoutedEventArgs e)
         {
             try
             {

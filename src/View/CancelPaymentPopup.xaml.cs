@@ -87,7 +87,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private async void Border_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private async void BtnYes_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
             await ExecuteCancelProcessAsync();
@@ -126,7 +126,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private void Border_MouseLeftButtonUp_1(object sender, MouseButtonEventArgs e)
+        private void BtnNo_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
             if (Timer != null) Timer.Stop(); // Stop timer if they click 'No'

@@ -261,7 +261,7 @@ namespace SelfUI.View
             }
         }
         [LogAspect]
-        private void Button_Click_3(object sender, MouseButtonEventArgs e)
+        private void ClosePopup_Click(object sender, MouseButtonEventArgs e)
         {
             try
             {
