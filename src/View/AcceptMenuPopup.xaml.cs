@@ -126,46 +126,44 @@ namespace SelfUI.View
             {
                 Player.Play(SOUND_TYPES.CLICK);
                 StopTimer();
-                MainViewModel _viewModel = MainViewModel.Instance;
+                MainViewModel vm = MainViewModel.Instance;
 
-                _viewModel.Remain = _viewModel.Menu.TotalPrice;
+                vm.Remain = vm.Menu.TotalPrice;
 
-                if (_viewModel.Menu.Payments != null && _viewModel.Menu.Payments.Count == 1)
+                if (vm.Menu.Payments != null && vm.Menu.Payments.Count == 1)
                 {
-                    _viewModel.Payment = _viewModel.Menu.Payments[0];
-                    switch (_viewModel.Payment.Type)
+                    vm.Payment = vm.Menu.Payments[0];
+                    switch (vm.Payment.Type)
                     {
                         case PAYMENT_TYPES.CASH:
-                            _viewModel.CurrentPage = new CashPage();
+                            vm.CurrentPage = new CashPage();
                             break;
                         case PAYMENT_TYPES.POS:
                             var isInternet = await ApiHandler.CheckInternetAsync();
                             if (isInternet)
                             {
-                                if (_viewModel.Device.PosType == POS_TYPES.HUGIN)
-                                    _viewModel.CurrentPage = new PosPage();
-                                else if (_viewModel.Device.PosType == POS_TYPES.PAVO)
-                                    _viewModel.CurrentPage = new PavoPage();
+                                if (vm.Device.PosType == POS_TYPES.HUGIN)
+                                    vm.CurrentPage = new PosPage();
+                                else if (vm.Device.PosType == POS_TYPES.PAVO)
+                                    vm.CurrentPage = new PavoPage();
                             }
                             else
                             {
-                                _viewModel.CurrentPage = new PaymentPage();
+                                vm.CurrentPage = new PaymentPage();
                             }
                             break;
                         default:
-                            _viewModel.CurrentPage = new PaymentPage();
+                            vm.CurrentPage = new PaymentPage();
                             break;
                     }
                 }
                 else
                 {
-                    _viewModel.CurrentPage = new PaymentPage();
+                    vm.CurrentPage = new PaymentPage();
                 }
 
                 DialogResult = true;
                 this.Close();
-
-                _viewModel = null;
             }
             catch (Exception ex)
             {
@@ -181,8 +179,8 @@ namespace SelfUI.View
                 StopTimer();
                 Player.Play(SOUND_TYPES.CLICK);
 
-                DiscountPopup _popup = new DiscountPopup();
-                var isConfirmed = _popup.ShowDialog();
+                DiscountPopup popup = new DiscountPopup();
+                var isConfirmed = popup.ShowDialog();
 
                 if (MainViewModel.Instance.IsFlowCompleted || isConfirmed == true)
                 {
