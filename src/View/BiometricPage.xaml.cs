@@ -61,7 +61,7 @@ namespace SelfUI.View
             else
             {
                 var popup = new AcceptMenuPopup();
-                var result = popup.ShowDialog();
+                popup.ShowDialog();
             }
         }
     }

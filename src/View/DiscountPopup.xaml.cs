@@ -124,8 +124,7 @@ namespace SelfUI.View
 
                 {
                     var vm = MainViewModel.Instance;
-                    var barcode = await ApiHandler.CheckBarcodeAsync((int)MainViewModel.Instance.Menu.Type, BarcodeTxt.Text, MainViewModel.Instance.Device.Id);
-                    vm.Barcode = barcode;
+                    vm.Barcode = await ApiHandler.CheckBarcodeAsync((int)MainViewModel.Instance.Menu.Type, BarcodeTxt.Text, MainViewModel.Instance.Device.Id);
                 }
 
                 if (IsLoaded)
@@ -185,9 +184,9 @@ namespace SelfUI.View
                     }
                     else
                     {
-                        var t = LanguageViewModel.Instance.Translate("InvalidBarcodeMessage");
-                        var p = new NotificationPopup(NOTIFICATION_TYPES.BarcodeError, t, 5);
-                        p.ShowDialog(); t = null; p = null;
+                        var message = LanguageViewModel.Instance.Translate("InvalidBarcodeMessage");
+                        var popup = new NotificationPopup(NOTIFICATION_TYPES.BarcodeError, message, 5);
+                        popup.ShowDialog();
                     }
                     this.Close();
                 }

@@ -349,7 +349,7 @@ namespace SelfUI.View
         {
             try
             {
-                var cancelResponse = await PavoHandlers.CancelPaymentAsync();
+                await PavoHandlers.CancelPaymentAsync();
             }
             catch (Exception ex)
             {

@@ -662,19 +662,17 @@ namespace SelfUI.View
         {
             try
             {
-                var result = e;
-
-                if (result.IsSuccess)
+                if (e.IsSuccess)
                 {
                     _ = Task.Run(() =>
                     {
                         var vm = MainViewModel.Instance;
                         LocalDBHandler.AddCreditCard(
                             vm.Device.Id, vm.Menu, _targetPaymentAmount,
-                            result.Card, result.TerminalId, result.BatchNo,
-                            result.AuthorizationCode, result.Date, result.Time,
-                            result.ReferanceNo, result.MerchantId, result.AcquirerId,
-                            result.PaymentType, -1, "None", true, false
+                            e.Card, e.TerminalId, e.BatchNo,
+                            e.AuthorizationCode, e.Date, e.Time,
+                            e.ReferanceNo, e.MerchantId, e.AcquirerId,
+                            e.PaymentType, -1, "None", true, false
                         );
                         LocalDBHandler.AddMenuUsage(vm.Device.Id, vm.Menu.Name);
                     });
@@ -716,14 +714,13 @@ namespace SelfUI.View
         {
             try
             {
-                var result = value;
                 if (_paymentCts == null || _paymentCts.IsCancellationRequested) return;
 
-                _ = Task.Run(() => LocalDBHandler.AddCash(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu, Convert.ToInt32(result), true, false));
+                _ = Task.Run(() => LocalDBHandler.AddCash(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu, Convert.ToInt32(value), true, false));
 
                 Application.Current.Dispatcher.Invoke(async () =>
                 {
-                    _paidAmount += result;
+                    _paidAmount += value;
                     _remainAmount = _targetPaymentAmount - _paidAmount;
                     if (_remainAmount < 0) _remainAmount = 0;
 
