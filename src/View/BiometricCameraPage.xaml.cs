@@ -231,10 +231,10 @@ namespace SelfUI.View
                 {
                     var cmds = new List<Tuple<int, int>>
                     {
-                        new Tuple<int,int>(light.FrontPin, (int)(light.OpenFrontPwm * 255 / 100)),
-                        new Tuple<int,int>(light.TopPin, (int)(light.OpenTopPwm * 255 / 100)),
-                        new Tuple<int,int>(light.BackPin, (int)(light.OpenBackPwm * 255 / 100)),
-                        new Tuple<int,int>(light.InitPin, (int)(light.OpenInitPwm * 255 / 100))
+                        new Tuple<int,int>(light.FrontPin, light.OpenFrontPwm * 255 / 100),
+                        new Tuple<int,int>(light.TopPin, light.OpenTopPwm * 255 / 100),
+                        new Tuple<int,int>(light.BackPin, light.OpenBackPwm * 255 / 100),
+                        new Tuple<int,int>(light.InitPin, light.OpenInitPwm * 255 / 100)
                     };
                     ArduinoHandler.Send(cmds);
                 }
@@ -262,10 +262,10 @@ namespace SelfUI.View
                 {
                     var cmds = new List<Tuple<int, int>>
                     {
-                        new Tuple<int,int>(light.FrontPin, (int)(light.CloseFrontPwm * 255 / 100)),
-                        new Tuple<int,int>(light.TopPin, (int)(light.CloseTopPwm * 255 / 100)),
-                        new Tuple<int,int>(light.BackPin, (int)(light.CloseBackPwm * 255 / 100)),
-                        new Tuple<int,int>(light.InitPin, (int)(light.CloseInitPwm * 255 / 100))
+                        new Tuple<int,int>(light.FrontPin, light.CloseFrontPwm * 255 / 100),
+                        new Tuple<int,int>(light.TopPin, light.CloseTopPwm * 255 / 100),
+                        new Tuple<int,int>(light.BackPin, light.CloseBackPwm * 255 / 100),
+                        new Tuple<int,int>(light.InitPin, light.CloseInitPwm * 255 / 100)
                     };
                     ArduinoHandler.Send(cmds);
                 }
@@ -313,7 +313,7 @@ namespace SelfUI.View
                         Application.Current.Dispatcher.Invoke(() =>
                         {
                             var bitmapFrame = BitmapFrame.Create(ms, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                            var wb = new WriteableBitmap((BitmapSource)bitmapFrame); wb.Freeze();
+                            var wb = new WriteableBitmap(bitmapFrame); wb.Freeze();
                             MainViewModel.Instance.LiveView = wb;
                         });
                     }

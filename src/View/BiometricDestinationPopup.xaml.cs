@@ -71,7 +71,7 @@ namespace SelfUI.View
         [LogAspect]
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is Button && (sender as Button).Tag is CountryModel country)
+            if (sender is Button btn && btn.Tag is CountryModel country)
             {
                 Player.Play(SOUND_TYPES.CLICK);
                 MainViewModel.Instance.Destination = country;

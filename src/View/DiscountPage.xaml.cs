@@ -168,8 +168,8 @@ namespace SelfUI.View
 
                 if (vm.Barcode != null && vm.Barcode.IsActive == 1)
                 {
-                    decimal discountPercentage = (decimal)vm.Barcode.Discount;
-                    vm.DiscountAmount = (int)((decimal)vm.Menu.TotalPrice * discountPercentage / 100);
+                    decimal discountPercentage = vm.Barcode.Discount;
+                    vm.DiscountAmount = (int)(vm.Menu.TotalPrice * discountPercentage / 100);
                     vm.Remain = vm.Menu.TotalPrice - vm.DiscountAmount;
 
                     if (vm.Remain <= 0)

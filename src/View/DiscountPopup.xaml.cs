@@ -132,8 +132,8 @@ namespace SelfUI.View
                     if (MainViewModel.Instance.Barcode != null && MainViewModel.Instance.Barcode.IsActive == 1)
                     {
                         var vm = MainViewModel.Instance;
-                        decimal discountRate = (decimal)vm.Barcode.Discount;
-                        vm.DiscountAmount = (int)((decimal)vm.Menu.TotalPrice * discountRate / 100);
+                        decimal discountRate = vm.Barcode.Discount;
+                        vm.DiscountAmount = (int)(vm.Menu.TotalPrice * discountRate / 100);
                         vm.Remain = vm.Menu.TotalPrice - vm.DiscountAmount;
 
                         if (vm.Remain <= 0)

@@ -38,9 +38,9 @@ namespace SelfUI.View
             PhoneQRId = Guid.NewGuid();
             BtnClose.Visibility = Visibility.Visible;
 
-            await ApiHandler.CreatePhoneQrAsync(PhoneQRId, MainViewModel.Instance.Device.Id,(int)MainViewModel.Instance.RequiredPhotoCount);
+            await ApiHandler.CreatePhoneQrAsync(PhoneQRId, MainViewModel.Instance.Device.Id,MainViewModel.Instance.RequiredPhotoCount);
 
-            using (var bitmap = ImageHandler.GeneratePhoneQRCode(PhoneQRId,(int)MainViewModel.Instance.RequiredPhotoCount, 130, 130))
+            using (var bitmap = ImageHandler.GeneratePhoneQRCode(PhoneQRId,MainViewModel.Instance.RequiredPhotoCount, 130, 130))
             using (var ms = new MemoryStream())
             {
                 bitmap.Save(ms, ImageFormat.Png);

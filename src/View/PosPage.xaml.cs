@@ -252,7 +252,7 @@ namespace SelfUI.View
 
                     Task.Run(() =>
                     {
-                        LocalDBHandler.AddCreditCard(vm.Device.Id, vm.Menu, Convert.ToInt32(vm.Menu.TotalPrice), e.Card, e.TerminalId, e.BatchNo, e.AuthorizationCode,
+                        LocalDBHandler.AddCreditCard(vm.Device.Id, vm.Menu, vm.Menu.TotalPrice, e.Card, e.TerminalId, e.BatchNo, e.AuthorizationCode,
                                                e.Date, e.Time, e.ReferanceNo, e.MerchantId, e.AcquirerId, e.PaymentType, -1, "None", false, discounted);
                         LocalDBHandler.AddMenuUsage(vm.Device.Id, vm.Menu.Name);
                         if (vm.Destination != null) LocalDBHandler.AddCountryUsage(vm.Device.Id, vm.Destination.CountryCode);
