@@ -411,7 +411,7 @@ namespace SelfUI.View
                 bool isForcedRetroAndBlack = vm.Menu.Type == Enums.MENU_TYPES.VINTAGE || vm.Menu.Type == Enums.MENU_TYPES.SELFIRETRO;
                 foreach (var filter in vm.FilterCaptureds)
                 {
-                    filter.IsSelected = (int)filter.Type == (isForcedRetroAndBlack ? 2 : 1);
+                    filter.IsSelected = filter.Type == (isForcedRetroAndBlack ? FILTER_TYPES.RETRO : FILTER_TYPES.NORMAL);
                 }
 
                 if (isForcedRetroAndBlack)
