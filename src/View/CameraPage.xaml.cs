@@ -350,9 +350,9 @@ namespace SelfUI.View
             }
             else
             {
-                using (var scaledBitmap = new System.Drawing.Bitmap(fileName))
+                using (var loadedBitmap = new System.Drawing.Bitmap(fileName))
                 {
-                    using (var scaledResult = ImageHandler.ScaleToFill(scaledBitmap, captureSize.width, captureSize.height))
+                    using (var scaledResult = ImageHandler.ScaleToFill(loadedBitmap, captureSize.width, captureSize.height))
                     {
                         using (var finalBitmap = ImageHandler.CropCenter(scaledResult, captureSize.width, captureSize.height))
                         {
@@ -360,7 +360,7 @@ namespace SelfUI.View
                         }
                     }
                     
-                    using (var selfimixScaledResult = ImageHandler.ScaleToFill(scaledBitmap, selfimixSize.width, selfimixSize.height))
+                    using (var selfimixScaledResult = ImageHandler.ScaleToFill(loadedBitmap, selfimixSize.width, selfimixSize.height))
                     {
                         using (var selfimixFinalBitmap = ImageHandler.CropCenter(selfimixScaledResult, selfimixSize.width, selfimixSize.height))
                         {

@@ -796,7 +796,7 @@ namespace SelfUI.View
                 vm.OrginalImageID = Guid.NewGuid();
             else
                 vm.OrginalImageID = Guid.Empty;
-            ImageProcessRequest _request = new()
+            ImageProcessRequest request = new()
             {
                 SelectedMenu = vm.Menu,
                 Captureds = vm.Captureds.ToList(),
@@ -805,13 +805,13 @@ namespace SelfUI.View
                 ImageId = vm.OrginalImageID,
                 IsResize = resize
             };
-            var _response = ProcessImageRequest(_request);
-            if (_response.Success)
+            var response = ProcessImageRequest(request);
+            if (response.Success)
             {
-                vm.PreviewPrintImage = new(_response.Image);
+                vm.PreviewPrintImage = new(response.Image);
 
                 using var ms = new MemoryStream();
-                _response.Image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+                response.Image.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                 ms.Position = 0;
 
 
@@ -827,8 +827,8 @@ namespace SelfUI.View
                     if (version == _previewVersion) vm.Preview = bitmapImage;
                 });
 
-                _response.Image?.Dispose();
-                _response.QR?.Dispose();
+                response.Image?.Dispose();
+                response.QR?.Dispose();
             }
             else if (version == _previewVersion)
             {
@@ -874,7 +874,7 @@ namespace SelfUI.View
                     vm.Device.Id).ConfigureAwait(false);
             }
 
-            ImageProcessRequest _request = new()
+            ImageProcessRequest request = new()
             {
                 SelectedMenu = vm.Menu,
                 Captureds = vm.Captureds.ToList(),
@@ -885,16 +885,16 @@ namespace SelfUI.View
                 IsResize = resize,
                 Barcode = generatedBarcode
             };
-            _request.Text = DateTime.Now.ToShortDateString();
+            request.Text = DateTime.Now.ToShortDateString();
 
-            var _response = ProcessImageRequest(_request);
+            var response = ProcessImageRequest(request);
 
-            if (_response.Success)
+            if (response.Success)
             {
-                if (_response.QR != null)
+                if (response.QR != null)
                 {
                     using var memoryStream = new MemoryStream();
-                    _response.QR.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
+                    response.QR.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
                     memoryStream.Position = 0;
 
                     var bitmapImage = new BitmapImage();
@@ -910,11 +910,11 @@ namespace SelfUI.View
                     });
                 }
 
-                vm.OrginalPrintImage = new(_response.Image);
+                vm.OrginalPrintImage = new(response.Image);
 
                 using (var memoryStream = new MemoryStream())
                 {
-                    _response.Image.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
+                    response.Image.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Png);
                     memoryStream.Position = 0;
 
                     var bitmapImage = new BitmapImage();
@@ -930,10 +930,10 @@ namespace SelfUI.View
                     });
                 }
 
-                _response.Image?.Dispose();
-                _response.QR?.Dispose();
+                response.Image?.Dispose();
+                response.QR?.Dispose();
 
-                return _response;
+                return response;
             }
             else
             {
@@ -943,7 +943,7 @@ namespace SelfUI.View
                 });
                 vm.Preview = null;
 
-                return _response;
+                return response;
             }
         }
 

@@ -224,10 +224,10 @@ namespace SelfUI.View
                                 MainViewModel.Instance.Device.RemainPaper = paper;
 
                             MainViewModel.Instance.CloseSession();
-                            var printCountx = MainViewModel.Instance.Menu.Count;
-                            var printResultx = DnpHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCountx, frame);
+                            var printCount = MainViewModel.Instance.Menu.Count;
+                            var printerResult = DnpHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCount, frame);
 
-                            if (printResultx.Success)
+                            if (printerResult.Success)
                             {
                                 // İşlem BAŞARILIYSA Supabase'e URL gönder.
                                 MainViewModel.Instance.UploadImageAsync();
@@ -240,8 +240,8 @@ namespace SelfUI.View
                             }
                             else
                             {
-                                LogHandler.Log($"Dnp Printer Hata: {printResultx.Message}", true);
-                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printResultx.Message, 5);
+                                LogHandler.Log($"Dnp Printer Hata: {printerResult.Message}", true);
+                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printerResult.Message, 5);
                                 popup.ShowDialog();
                                 if (this.Timer != null) this.Timer.Start();
                             }
@@ -274,10 +274,10 @@ namespace SelfUI.View
                                 MainViewModel.Instance.Device.RemainPaper = paper;
 
                             MainViewModel.Instance.CloseSession();
-                            var printCountx = MainViewModel.Instance.Menu.Count;
-                            var printResultx = KodakHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCountx, frame);
+                            var printCount = MainViewModel.Instance.Menu.Count;
+                            var printerResult = KodakHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCount, frame);
 
-                            if (printResultx.Success)
+                            if (printerResult.Success)
                             {
                                 // İşlem BAŞARILIYSA Supabase'e URL gönder.
                                 MainViewModel.Instance.UploadImageAsync();
@@ -290,8 +290,8 @@ namespace SelfUI.View
                             }
                             else
                             {
-                                LogHandler.Log($"Kodak Printer Hata: {printResultx.Message}", true);
-                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printResultx.Message, 5);
+                                LogHandler.Log($"Kodak Printer Hata: {printerResult.Message}", true);
+                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printerResult.Message, 5);
                                 popup.ShowDialog();
                                 if (this.Timer != null) this.Timer.Start();
                             }

@@ -296,8 +296,8 @@ namespace SelfUI.View
                         _isPaymentProcessCompleted = true;
                         Task.Run(() => Manager.ValidatorHandlers.ValidatorHandler.Disconnect());
 
-                        NotificationPopup n = new NotificationPopup(NOTIFICATION_TYPES.PaymentSuccess, "", 5);
-                        n.ShowDialog();
+                        NotificationPopup popup = new NotificationPopup(NOTIFICATION_TYPES.PaymentSuccess, "", 5);
+                        popup.ShowDialog();
 
                         if (vm.Barcode != null && vm.Barcode.IsActive == 1)
                         {

@@ -215,18 +215,18 @@ namespace SelfUI.View
                         {
                             UpdateStepDetail(_validatorStep, "Seri portlar (COM) taranıyor...");
                             Manager.ValidatorHandlers.ValidatorHandler.Init();
-                            var ktResult = Manager.ValidatorHandlers.ValidatorHandler.Search();
-                            validatorSuccess = ktResult.Success;
+                            var validatorResult = Manager.ValidatorHandlers.ValidatorHandler.Search();
+                            validatorSuccess = validatorResult.Success;
 
-                            if (ktResult.Success)
+                            if (validatorResult.Success)
                             {
-                                string firmwareOrInfo = !string.IsNullOrEmpty(ktResult.Message) ? ktResult.Message : "Bağlantı sağlandı.";
+                                string firmwareOrInfo = !string.IsNullOrEmpty(validatorResult.Message) ? validatorResult.Message : "Bağlantı sağlandı.";
                                 validatorInfo = $"Para okuyucu modülü aktif. ({firmwareOrInfo})";
                             }
                             else
                             {
-                                validatorInfo = $"Bağlantı başarısız. ({ktResult.Message})";
-                                LogHandler.Log($"Para sayma cihazı hatası: {ktResult.Message}", true);
+                                validatorInfo = $"Bağlantı başarısız. ({validatorResult.Message})";
+                                LogHandler.Log($"Para sayma cihazı hatası: {validatorResult.Message}", true);
                             }
                         }
                     }

@@ -188,13 +188,13 @@ namespace SelfUI.View
             Player.Play(SOUND_TYPES.CLICK);
             StopTimer();
 
-            var activeMenu = MainViewModel.Instance;
+            var vm = MainViewModel.Instance;
 
             // Eğer menüde sadece 1 ödeme yolu varsa (Örn: 3 Kopya ücretli, sadece Nakit vardır), 
             // kullanıcıyı 2. sayfaya (Seçim sayfasına) HİÇ ALMADAN direkt ödeme sürecine fırlat!
-            if (activeMenu.Menu.Payments != null && activeMenu.Menu.Payments.Count == 1)
+            if (vm.Menu.Payments != null && vm.Menu.Payments.Count == 1)
             {
-                await TriggerPaymentProcessAsync(activeMenu.Menu.Payments[0]);
+                await TriggerPaymentProcessAsync(vm.Menu.Payments[0]);
             }
             else
             {

@@ -191,10 +191,10 @@ namespace SelfUI.View
             try
             {
                 Player.Play(SOUND_TYPES.CLICK);
-                var selectedViewModel = MainViewModel.Instance;
+                var viewModel = MainViewModel.Instance;
                 
                 // No Camera Uyarısı Ekranı
-                if (selectedViewModel.Device != null && selectedViewModel.Device.Camera.Type == CAMERA_TYPES.NONE)
+                if (viewModel.Device != null && viewModel.Device.Camera.Type == CAMERA_TYPES.NONE)
                 {
                     StartWarningTimer();
                     NoCameraWarningOverlay.Visibility = Visibility.Visible;
