@@ -780,16 +780,16 @@ namespace SelfUI.View
 
             if (_isMixOfferAccepted)
             {
-                _ = Task.Run(() => PrintMixAsync());
+                _ = Task.Run(() => PrintMix());
             }
             else
             {
-                _ = Task.Run(() => PrintExtraCopiesAsync()); // Ekstra kopya tetikleyicisi
+                _ = Task.Run(() => PrintExtraCopies()); // Ekstra kopya tetikleyicisi
             }
         }
 
         [LogAspect]
-        private void PrintMixAsync()
+        private void PrintMix()
         {
             try
             {
@@ -805,7 +805,7 @@ namespace SelfUI.View
             catch (Exception ex) { LogHandler.Log("Mix Print Error: " + ex.Message); }
         }
 
-        private void PrintExtraCopiesAsync()
+        private void PrintExtraCopies()
         {
             try
             {

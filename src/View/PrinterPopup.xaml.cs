@@ -448,10 +448,10 @@ namespace SelfUI.View
         {
             Player.Play(SOUND_TYPES.CLICK);
             ChangeState(4);
-            _ = Task.Run(() => PrintExtraCopiesAsync());
+            _ = Task.Run(() => PrintExtraCopies());
         }
 
-        private void PrintExtraCopiesAsync()
+        private void PrintExtraCopies()
         {
             try
             {
