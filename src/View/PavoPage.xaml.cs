@@ -15,8 +15,8 @@ namespace SelfUI.View
     {
         private DispatcherTimer Timer { get; set; }
         private DispatcherTimer _consentTimer { get; set; }
-        private int _totalSeconds = 65;
-        private int _consentTotalSeconds = 10;
+        private int _remainingSeconds = 65;
+        private int _consentRemainingSeconds = 10;
         public bool IsPaymentProcessCompleted { get; set; } = false;
         private bool _isCancelling = false;
         private bool _isAiMenu = false;
@@ -92,8 +92,8 @@ namespace SelfUI.View
                 _consentTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
                 _consentTimer.Tick += ConsentTimer_Tick;
             }
-            _consentTotalSeconds = 10;
-            if (ConsentCountdownText != null) ConsentCountdownText.Text = _consentTotalSeconds.ToString();
+            _consentRemainingSeconds = 10;
+            if (ConsentCountdownText != null) ConsentCountdownText.Text = _consentRemainingSeconds.ToString();
             _consentTimer.Start();
         }
 
@@ -107,11 +107,11 @@ namespace SelfUI.View
 
         private void ConsentTimer_Tick(object sender, EventArgs e)
         {
-            _consentTotalSeconds--;
-            if (ConsentCountdownText != null) ConsentCountdownText.Text = _consentTotalSeconds.ToString();
+            _consentRemainingSeconds--;
+            if (ConsentCountdownText != null) ConsentCountdownText.Text = _consentRemainingSeconds.ToString();
 
             // Timeout
-            if (_consentTotalSeconds <= 0)
+            if (_consentRemainingSeconds <= 0)
             {
                 StopConsentTimer();
                 _isCancelling = true;
@@ -148,8 +148,8 @@ namespace SelfUI.View
                 };
                 Timer.Tick += Timer_Tick;
             }
-            _totalSeconds = 65;
-            if (CountdownText != null) CountdownText.Text = _totalSeconds.ToString();
+            _remainingSeconds = 65;
+            if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
             Timer.Start();
         }
 
@@ -163,16 +163,16 @@ namespace SelfUI.View
 
         private void Timer_Tick(object sender, EventArgs e)
         {
-            _totalSeconds--;
-            if (CountdownText != null) CountdownText.Text = _totalSeconds.ToString();
+            _remainingSeconds--;
+            if (CountdownText != null) CountdownText.Text = _remainingSeconds.ToString();
 
-            if (_totalSeconds == 5 && !IsPaymentProcessCompleted && !_isCancelling)
+            if (_remainingSeconds == 5 && !IsPaymentProcessCompleted && !_isCancelling)
             {
                 _isCancelling = true;
                 Task.Run(() => StopPosAsync());
             }
 
-            if (_totalSeconds <= 0)
+            if (_remainingSeconds <= 0)
             {
                 StopTimer();
                 _isCancelling = true;
@@ -295,7 +295,7 @@ namespace SelfUI.View
                     else
                     {
                         if (_isCancelling) return;
-                        if (_totalSeconds > 10)
+                        if (_remainingSeconds > 10)
                         {
                             Application.Current.Dispatcher.Invoke(() =>
                             {
@@ -313,7 +313,7 @@ namespace SelfUI.View
                 }
                 else
                 {
-                    if (_totalSeconds <= 10)
+                    if (_remainingSeconds <= 10)
                     {
                         SilentlyExitToSlider();
                     }
@@ -326,7 +326,7 @@ namespace SelfUI.View
             catch (Exception ex)
             {
                 if (_isCancelling) return;
-                if (_totalSeconds <= 10)
+                if (_remainingSeconds <= 10)
                 {
                     SilentlyExitToSlider();
                     return;
