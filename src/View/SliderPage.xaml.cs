@@ -17,7 +17,7 @@ namespace SelfUI.View
     {
         private DispatcherTimer Timer;
         private DispatcherTimer LanguageTimer;
-        private bool IsInitialized = false;
+        private bool _isInitialized = false;
         private bool _isMenuAnimating = false;
         private DispatcherTimer _warningTimer;
         private int _warningCountdown = 10;
@@ -40,9 +40,9 @@ namespace SelfUI.View
                     return;
                 }
 
-                if (!IsInitialized)
+                if (!_isInitialized)
                 {
-                    IsInitialized = true;
+                    _isInitialized = true;
 
                     MainViewModel.Instance.ClearCache();
                     if (MainViewModel.Instance.Menu == null || string.IsNullOrEmpty(MainViewModel.Instance.Menu.Name))
@@ -94,7 +94,7 @@ namespace SelfUI.View
                     LanguageTimer = null;
                 }
 
-                IsInitialized = false;
+                _isInitialized = false;
             }
             catch (Exception ex)
             {
