@@ -25,7 +25,7 @@ namespace SelfUI.View
         private System.Windows.Threading.DispatcherTimer Timer { get; set; }
         public int RemainTime = 0;
 
-        // [EKLENDİ] Yazıcı Kilidi: Aynı anda ikinci bir baskı komutu gitmesini engeller
+        // Yazıcı Kilidi: Aynı anda ikinci bir baskı komutu gitmesini engeller
         private bool _isPrinting = false;
 
         public CapturedPopup()
@@ -97,7 +97,7 @@ namespace SelfUI.View
         [LogAspect]
         private async void Button_Click(object sender, RoutedEventArgs e)
         {
-            // [DÜZELTİLDİ] Eğer zaten yazdırma işlemi yapılıyorsa, yenisini başlatma (Teknik İdae Koruması)
+            // Eğer zaten yazdırma işlemi yapılıyorsa, yenisini başlatma (Teknik İdae Koruması)
             if (_isPrinting) return;
             _isPrinting = true;
 

@@ -23,10 +23,10 @@ namespace SelfUI.View
         private int _remainingSeconds = 60;
         private bool _isPaymentProcessCompleted = false;
 
-        private int _cancelRemainingSeconds = 15; // 🔥 İptal sayacı (15 saniye)
-        private bool _isUserCancelling = false;   // 🔥 iptal akışı flag'i
+        private int _cancelRemainingSeconds = 15; // İptal sayacı (15 saniye)
+        private bool _isUserCancelling = false;   // iptal akışı flag'i
 
-        // 🔥 EKRAN KAPATMA İÇİN YENİ DEĞİŞKENLER
+        // EKRAN KAPATMA İÇİN DEĞİŞKENLER
         private bool _isTimeoutPromptActive = false; // İlk 60 sn bittiyse true
         private int _finalSeconds = 10;              // Son 10 saniye sayacı
         public CashPage()
@@ -45,7 +45,7 @@ namespace SelfUI.View
         {
             base.OnPreviewMouseDown(e);
 
-            // 🔥 İptal onayı görünüyorsa, sıfırlamayı engelle (Kullanıcı seçim yapmalı)
+            // İptal onayı görünüyorsa, sıfırlamayı engelle (Kullanıcı seçim yapmalı)
             if (!_isUserCancelling && GridCancelConfirmation.Visibility != Visibility.Visible)
             {
                 ResetTimer();
@@ -172,7 +172,7 @@ namespace SelfUI.View
 
         private void BtnContinue_Click(object sender, RoutedEventArgs e)
         {
-            // 🔥 Buton tıklandığında ses çalıyor
+            // Buton tıklandığında ses çalıyor
             Player.Play(SOUND_TYPES.CLICK);
 
             ResetTimer();

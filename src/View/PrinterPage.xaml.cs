@@ -477,7 +477,7 @@ namespace SelfUI.View
         {
             var vm = MainViewModel.Instance;
 
-            // KURAL 2: Sadece 1 tane ödeme varsa ekranı atlayıp tetiklenecektir
+            // Sadece 1 tane ödeme varsa ekranı atlayıp tetiklenecektir
             if (vm.Menu.Payments != null && vm.Menu.Payments.Count == 1)
             {
                 await TriggerPaymentProcessAsync(vm.Menu.Payments[0]);
