@@ -23,7 +23,7 @@ namespace SelfUI.View
             DataContext = this;
         }
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void Window_Loaded(object sender, RoutedEventArgs e)
         {
             if (Timer == null)
@@ -50,7 +50,7 @@ namespace SelfUI.View
             }
         }
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void Window_Unloaded(object sender, RoutedEventArgs e)
         {
             if (Timer != null)
@@ -63,7 +63,7 @@ namespace SelfUI.View
             AutoUpdater.CheckForUpdateEvent -= AutoUpdaterOnCheckForUpdateEvent;
         }
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void Timer_Tick(object sender, EventArgs e)
         {
             if (Timer != null)
@@ -82,7 +82,7 @@ namespace SelfUI.View
 
         #region Numeric Keys
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void Close_Click(object sender, RoutedEventArgs e)
         {
             try
@@ -97,7 +97,7 @@ namespace SelfUI.View
             }
         }
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void BtnSettings_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
@@ -114,7 +114,7 @@ namespace SelfUI.View
             }
         }
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void DeleteButton_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
@@ -123,7 +123,7 @@ namespace SelfUI.View
                 password.Password = password.Password.Remove(password.Password.Length - 1);
         }
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void NumberButton_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
@@ -134,7 +134,7 @@ namespace SelfUI.View
         }
         #endregion
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void BtnExit_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
@@ -146,7 +146,7 @@ namespace SelfUI.View
                 Environment.Exit(0);
         }
 
-        [LogAspect] // IPostSharp: Log çıkış ve giriş işlemlerinin handle edildiği yer
+        [LogAspect] // IMethodDecorator: Log çıkış ve giriş işlemlerinin handle edildiği yer
         private void BtnUpdate_Click(object sender, RoutedEventArgs e)
         {
             Player.Play(SOUND_TYPES.CLICK);
