@@ -1,43 +1,13 @@
-using MethodDecorator; 
 using SelfUI.Base; 
 using SelfUI.Enums; 
 using SelfUI.Handlers; 
 using SelfUI.Utilities; 
 using SelfUI.ViewModel; 
 using System; 
-using System.Drawing; 
-using System.Net.Http; 
-using System.Net.Http.Headers; 
-using System.Runtime.CompilerServices; 
 using System.Threading.Tasks; 
 using System.Windows; 
-using System.Windows.Controls; 
-using System.Windows.Controls.Primitives; 
 using System.Windows.Input; 
-using System.Windows.Media; 
-using System.Windows.Media.Animation; 
-using System.Linq.Expressions;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using Manager;
-using System.Collections.Concurrent;
-using System.ComponentModel;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Timers;
-using System.Windows.Forms;
 using System.Windows.Threading;
-using Application = System.Windows.Application;
-using Color = System.Windows.Media.Color;
-using DataFormats = System.Windows.DataFormats;
-using DataObject = System.Windows.DataObject;
-using DragDropEffects = System.Windows.DragDropEffects;
-using Exception = System.Exception;
-using MessageBox = System.Windows.MessageBox;
-using Screen = System.Windows.Forms.Screen;
-using Size = System.Windows.Size;
-using Timer = System.Timers.Timer;
-using Window = System.Windows.Window;
 
 namespace SelfUI.View
 {
