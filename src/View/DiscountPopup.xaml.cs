@@ -124,8 +124,7 @@ namespace SelfUI.View
 
                 {
                     var vm = MainViewModel.Instance;
-                    var barcode = await ApiHandler.CheckBarcodeAsync((int)MainViewModel.Instance.Menu.Type, BarcodeTxt.Text, MainViewModel.Instance.Device.Id);
-                    vm.Barcode = barcode;
+                    vm.Barcode = await ApiHandler.CheckBarcodeAsync((int)MainViewModel.Instance.Menu.Type, BarcodeTxt.Text, MainViewModel.Instance.Device.Id);
                 }
 
                 if (IsLoaded)
@@ -133,8 +132,8 @@ namespace SelfUI.View
                     if (MainViewModel.Instance.Barcode != null && MainViewModel.Instance.Barcode.IsActive == 1)
                     {
                         var vm = MainViewModel.Instance;
-                        decimal discountRate = (decimal)vm.Barcode.Discount;
-                        vm.DiscountAmount = (int)((decimal)vm.Menu.TotalPrice * discountRate / 100);
+                        decimal discountRate = vm.Barcode.Discount;
+                        vm.DiscountAmount = (int)(vm.Menu.TotalPrice * discountRate / 100);
                         vm.Remain = vm.Menu.TotalPrice - vm.DiscountAmount;
 
                         if (vm.Remain <= 0)
@@ -185,9 +184,9 @@ namespace SelfUI.View
                     }
                     else
                     {
-                        var t = LanguageViewModel.Instance.Translate("InvalidBarcodeMessage");
-                        var p = new NotificationPopup(NOTIFICATION_TYPES.BarcodeError, t, 5);
-                        p.ShowDialog(); t = null; p = null;
+                        var message = LanguageViewModel.Instance.Translate("InvalidBarcodeMessage");
+                        var popup = new NotificationPopup(NOTIFICATION_TYPES.BarcodeError, message, 5);
+                        popup.ShowDialog();
                     }
                     this.Close();
                 }

@@ -477,7 +477,7 @@ namespace SelfUI.View
         {
             var vm = MainViewModel.Instance;
 
-            // KURAL 2: Sadece 1 tane ödeme varsa ekranı atlayıp tetiklenecektir
+            // Sadece 1 tane ödeme varsa ekranı atlayıp tetiklenecektir
             if (vm.Menu.Payments != null && vm.Menu.Payments.Count == 1)
             {
                 await TriggerPaymentProcessAsync(vm.Menu.Payments[0]);
@@ -662,19 +662,17 @@ namespace SelfUI.View
         {
             try
             {
-                var result = e;
-
-                if (result.IsSuccess)
+                if (e.IsSuccess)
                 {
                     _ = Task.Run(() =>
                     {
                         var vm = MainViewModel.Instance;
                         LocalDBHandler.AddCreditCard(
                             vm.Device.Id, vm.Menu, _targetPaymentAmount,
-                            result.Card, result.TerminalId, result.BatchNo,
-                            result.AuthorizationCode, result.Date, result.Time,
-                            result.ReferanceNo, result.MerchantId, result.AcquirerId,
-                            result.PaymentType, -1, "None", true, false
+                            e.Card, e.TerminalId, e.BatchNo,
+                            e.AuthorizationCode, e.Date, e.Time,
+                            e.ReferanceNo, e.MerchantId, e.AcquirerId,
+                            e.PaymentType, -1, "None", true, false
                         );
                         LocalDBHandler.AddMenuUsage(vm.Device.Id, vm.Menu.Name);
                     });
@@ -716,14 +714,13 @@ namespace SelfUI.View
         {
             try
             {
-                var result = value;
                 if (_paymentCts == null || _paymentCts.IsCancellationRequested) return;
 
-                _ = Task.Run(() => LocalDBHandler.AddCash(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu, Convert.ToInt32(result), true, false));
+                _ = Task.Run(() => LocalDBHandler.AddCash(MainViewModel.Instance.Device.Id, MainViewModel.Instance.Menu, Convert.ToInt32(value), true, false));
 
                 Application.Current.Dispatcher.Invoke(async () =>
                 {
-                    _paidAmount += result;
+                    _paidAmount += value;
                     _remainAmount = _targetPaymentAmount - _paidAmount;
                     if (_remainAmount < 0) _remainAmount = 0;
 
@@ -783,16 +780,16 @@ namespace SelfUI.View
 
             if (_isMixOfferAccepted)
             {
-                _ = Task.Run(() => PrintMixAsync());
+                _ = Task.Run(() => PrintMix());
             }
             else
             {
-                _ = Task.Run(() => PrintExtraCopiesAsync()); // Ekstra kopya tetikleyicisi
+                _ = Task.Run(() => PrintExtraCopies()); // Ekstra kopya tetikleyicisi
             }
         }
 
         [LogAspect]
-        private void PrintMixAsync()
+        private void PrintMix()
         {
             try
             {
@@ -808,7 +805,7 @@ namespace SelfUI.View
             catch (Exception ex) { LogHandler.Log("Mix Print Error: " + ex.Message); }
         }
 
-        private void PrintExtraCopiesAsync()
+        private void PrintExtraCopies()
         {
             try
             {

@@ -120,52 +120,50 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private async void Button_Click(object sender, RoutedEventArgs e)
+        private async void BtnConfirm_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 Player.Play(SOUND_TYPES.CLICK);
                 StopTimer();
-                MainViewModel _viewModel = MainViewModel.Instance;
+                MainViewModel vm = MainViewModel.Instance;
 
-                _viewModel.Remain = _viewModel.Menu.TotalPrice;
+                vm.Remain = vm.Menu.TotalPrice;
 
-                if (_viewModel.Menu.Payments != null && _viewModel.Menu.Payments.Count == 1)
+                if (vm.Menu.Payments != null && vm.Menu.Payments.Count == 1)
                 {
-                    _viewModel.Payment = _viewModel.Menu.Payments[0];
-                    switch (_viewModel.Payment.Type)
+                    vm.Payment = vm.Menu.Payments[0];
+                    switch (vm.Payment.Type)
                     {
                         case PAYMENT_TYPES.CASH:
-                            _viewModel.CurrentPage = new CashPage();
+                            vm.CurrentPage = new CashPage();
                             break;
                         case PAYMENT_TYPES.POS:
                             var isInternet = await ApiHandler.CheckInternetAsync();
                             if (isInternet)
                             {
-                                if (_viewModel.Device.PosType == POS_TYPES.HUGIN)
-                                    _viewModel.CurrentPage = new PosPage();
-                                else if (_viewModel.Device.PosType == POS_TYPES.PAVO)
-                                    _viewModel.CurrentPage = new PavoPage();
+                                if (vm.Device.PosType == POS_TYPES.HUGIN)
+                                    vm.CurrentPage = new PosPage();
+                                else if (vm.Device.PosType == POS_TYPES.PAVO)
+                                    vm.CurrentPage = new PavoPage();
                             }
                             else
                             {
-                                _viewModel.CurrentPage = new PaymentPage();
+                                vm.CurrentPage = new PaymentPage();
                             }
                             break;
                         default:
-                            _viewModel.CurrentPage = new PaymentPage();
+                            vm.CurrentPage = new PaymentPage();
                             break;
                     }
                 }
                 else
                 {
-                    _viewModel.CurrentPage = new PaymentPage();
+                    vm.CurrentPage = new PaymentPage();
                 }
 
                 DialogResult = true;
                 this.Close();
-
-                _viewModel = null;
             }
             catch (Exception ex)
             {
@@ -174,15 +172,15 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private void Button_Click_2(object sender, RoutedEventArgs e)
+        private void BtnDiscount_Click(object sender, RoutedEventArgs e)
         {
             try
             {
                 StopTimer();
                 Player.Play(SOUND_TYPES.CLICK);
 
-                DiscountPopup _popup = new DiscountPopup();
-                var isConfirmed = _popup.ShowDialog();
+                DiscountPopup popup = new DiscountPopup();
+                var isConfirmed = popup.ShowDialog();
 
                 if (MainViewModel.Instance.IsFlowCompleted || isConfirmed == true)
                 {
@@ -202,7 +200,7 @@ namespace SelfUI.View
         }
 
         [LogAspect]
-        private void Button_Click_3(object sender, RoutedEventArgs e)
+        private void ClosePopup_Click(object sender, RoutedEventArgs e)
         {
             try
             {

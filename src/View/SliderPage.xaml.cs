@@ -17,7 +17,7 @@ namespace SelfUI.View
     {
         private DispatcherTimer Timer;
         private DispatcherTimer LanguageTimer;
-        private bool IsInitialized = false;
+        private bool _isInitialized = false;
         private bool _isMenuAnimating = false;
         private DispatcherTimer _warningTimer;
         private int _warningCountdown = 10;
@@ -40,9 +40,9 @@ namespace SelfUI.View
                     return;
                 }
 
-                if (!IsInitialized)
+                if (!_isInitialized)
                 {
-                    IsInitialized = true;
+                    _isInitialized = true;
 
                     MainViewModel.Instance.ClearCache();
                     if (MainViewModel.Instance.Menu == null || string.IsNullOrEmpty(MainViewModel.Instance.Menu.Name))
@@ -94,7 +94,7 @@ namespace SelfUI.View
                     LanguageTimer = null;
                 }
 
-                IsInitialized = false;
+                _isInitialized = false;
             }
             catch (Exception ex)
             {
@@ -191,10 +191,10 @@ namespace SelfUI.View
             try
             {
                 Player.Play(SOUND_TYPES.CLICK);
-                var selectedViewModel = MainViewModel.Instance;
+                var viewModel = MainViewModel.Instance;
                 
                 // No Camera Uyarısı Ekranı
-                if (selectedViewModel.Device != null && selectedViewModel.Device.Camera.Type == CAMERA_TYPES.NONE)
+                if (viewModel.Device != null && viewModel.Device.Camera.Type == CAMERA_TYPES.NONE)
                 {
                     StartWarningTimer();
                     NoCameraWarningOverlay.Visibility = Visibility.Visible;

@@ -25,7 +25,7 @@ namespace SelfUI.View
         private System.Windows.Threading.DispatcherTimer Timer { get; set; }
         public int RemainTime = 0;
 
-        // [EKLENDİ] Yazıcı Kilidi: Aynı anda ikinci bir baskı komutu gitmesini engeller
+        // Yazıcı Kilidi: Aynı anda ikinci bir baskı komutu gitmesini engeller
         private bool _isPrinting = false;
 
         public CapturedPopup()
@@ -97,7 +97,7 @@ namespace SelfUI.View
         [LogAspect]
         private async void Button_Click(object sender, RoutedEventArgs e)
         {
-            // [DÜZELTİLDİ] Eğer zaten yazdırma işlemi yapılıyorsa, yenisini başlatma (Teknik İdae Koruması)
+            // Eğer zaten yazdırma işlemi yapılıyorsa, yenisini başlatma (Teknik İdae Koruması)
             if (_isPrinting) return;
             _isPrinting = true;
 
@@ -224,10 +224,10 @@ namespace SelfUI.View
                                 MainViewModel.Instance.Device.RemainPaper = paper;
 
                             MainViewModel.Instance.CloseSession();
-                            var printCountx = MainViewModel.Instance.Menu.Count;
-                            var printResultx = DnpHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCountx, frame);
+                            var printCount = MainViewModel.Instance.Menu.Count;
+                            var printerResult = DnpHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCount, frame);
 
-                            if (printResultx.Success)
+                            if (printerResult.Success)
                             {
                                 // İşlem BAŞARILIYSA Supabase'e URL gönder.
                                 MainViewModel.Instance.UploadImageAsync();
@@ -240,8 +240,8 @@ namespace SelfUI.View
                             }
                             else
                             {
-                                LogHandler.Log($"Dnp Printer Hata: {printResultx.Message}", true);
-                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printResultx.Message, 5);
+                                LogHandler.Log($"Dnp Printer Hata: {printerResult.Message}", true);
+                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printerResult.Message, 5);
                                 popup.ShowDialog();
                                 if (this.Timer != null) this.Timer.Start();
                             }
@@ -274,10 +274,10 @@ namespace SelfUI.View
                                 MainViewModel.Instance.Device.RemainPaper = paper;
 
                             MainViewModel.Instance.CloseSession();
-                            var printCountx = MainViewModel.Instance.Menu.Count;
-                            var printResultx = KodakHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCountx, frame);
+                            var printCount = MainViewModel.Instance.Menu.Count;
+                            var printerResult = KodakHandler.Print(MainViewModel.Instance.ShiftedPrintImagePath, printCount, frame);
 
-                            if (printResultx.Success)
+                            if (printerResult.Success)
                             {
                                 // İşlem BAŞARILIYSA Supabase'e URL gönder.
                                 MainViewModel.Instance.UploadImageAsync();
@@ -290,8 +290,8 @@ namespace SelfUI.View
                             }
                             else
                             {
-                                LogHandler.Log($"Kodak Printer Hata: {printResultx.Message}", true);
-                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printResultx.Message, 5);
+                                LogHandler.Log($"Kodak Printer Hata: {printerResult.Message}", true);
+                                var popup = new NotificationPopup(NOTIFICATION_TYPES.SystemError, printerResult.Message, 5);
                                 popup.ShowDialog();
                                 if (this.Timer != null) this.Timer.Start();
                             }
